@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows;
 using LorleVo.Models;
 using LorleVo.Services;
-using LorleVo.ViewModels;
 
 namespace LorleVo.Views;
 

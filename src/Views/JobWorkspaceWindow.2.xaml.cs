@@ -10,15 +10,12 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using LorleVo.Models;
 using LorleVo.Services;
-using LorleVo.Services.Ecu;
 using LorleVo.Services.Logs;
 using LorleVo.Services.Overlay;
 using LorleVo.Services.Reports;
 using LorleVo.Services.Live;
 using LorleVo.Services.Dtc;
 using Microsoft.Win32;
-using LorleVo.Services.Shop;
-using LorleVo.Services.State;
 
 namespace LorleVo.Views;
 

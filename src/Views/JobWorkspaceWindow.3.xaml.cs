@@ -4,10 +4,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using LorleVo.Models;
-using LorleVo.Services.Job;
 using LorleVo.Services.Live;
 using LorleVo.Services.Logs;
-using LorleVo.Services.Obd;
 
 namespace LorleVo.Views;
 

@@ -9,12 +9,9 @@ using System.Windows;
 using System.Windows.Input;
 using Microsoft.Win32;
 using LorleVo.Services;
-using LorleVo.Services.Knowledge;
 using LorleVo.Services.Logs;
 using LorleVo.Services.Overlay;
 using LorleVo.Services.Reports;
-using LorleVo.Services.Techstream;
-using LorleVo.Theme;
 
 namespace LorleVo.Views
 {

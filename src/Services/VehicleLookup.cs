@@ -1,0 +1,7 @@
+namespace LorleVo.Services;
+
+// SKELETON
+public static class VehicleLookup
+{
+    public static string CleanVin(string? raw) => throw new NotImplementedException();
+}
