@@ -45,6 +45,40 @@ public sealed class J2534Session : IDisposable
     public string LastStatusText { get; private set; } = "";
     public string OpenLog { get; private set; } = "";
 
+    /// <summary>
+    /// Loads the driver and resolves the nine PassThru exports. Nothing is opened until Start.
+    /// </summary>
+    public J2534Session(string dllPath)
+    {
+        DllPath = dllPath;
+        _module = J2534Native.LoadLibrary(dllPath);
+        if (_module == nint.Zero)
+        {
+            var err = Marshal.GetLastWin32Error();
+            // 193 (ERROR_BAD_EXE_FORMAT) is what a 32-bit driver gives in a 64-bit process.
+            throw new InvalidOperationException(err == 193
+                ? $"LoadLibrary {dllPath} failed with WinError 193: the driver is 32-bit and this process is 64-bit. Publish win-x86."
+                : $"LoadLibrary {dllPath} failed with WinError {err}.");
+        }
+        _open = Export<J2534Native.PassThruOpenFn>("PassThruOpen");
+        _close = Export<J2534Native.PassThruCloseFn>("PassThruClose");
+        _connect = Export<J2534Native.PassThruConnectFn>("PassThruConnect");
+        _disconnect = Export<J2534Native.PassThruDisconnectFn>("PassThruDisconnect");
+        _read = Export<J2534Native.PassThruReadMsgsFn>("PassThruReadMsgs");
+        _write = Export<J2534Native.PassThruWriteMsgsFn>("PassThruWriteMsgs");
+        _filter = Export<J2534Native.PassThruStartMsgFilterFn>("PassThruStartMsgFilter");
+        _lastError = Export<J2534Native.PassThruGetLastErrorFn>("PassThruGetLastError");
+        _ioctl = Export<J2534Native.PassThruIoctlFn>("PassThruIoctl");
+    }
+
+    private T Export<T>(string name) where T : Delegate
+    {
+        var p = J2534Native.GetProcAddress(_module, name);
+        if (p != nint.Zero) return Marshal.GetDelegateForFunctionPointer<T>(p);
+        J2534Native.FreeLibrary(_module);
+        throw new InvalidOperationException($"{DllPath} has no export {name}.");
+    }
+
     public string Start(string? deviceName = null)
     {
         lock (_io)
