@@ -51,6 +51,27 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
     }
   }
 
+  private void OnCustomerReport(object sender, RoutedEventArgs e) => this.PrintPdf(true);
+
+  private void OnCalibrationReport(object sender, RoutedEventArgs e) => this.PrintPdf(false);
+
+  /// <summary>The chosen save path for a PDF, or null when the dialog is cancelled.</summary>
+  private string? AskPdfPath(string title, string fileName)
+  {
+    Microsoft.Win32.SaveFileDialog dialog = new Microsoft.Win32.SaveFileDialog { Title = title, Filter = "PDF|*.pdf", FileName = fileName };
+    return dialog.ShowDialog(this.OwnerWin) == true ? dialog.FileName : null;
+  }
+
+  /// <summary>
+  /// Tyre pressure is printed on the customer sheet, so a blank one asks first; true means go on.
+  /// </summary>
+  private bool ConfirmCustomerSheet(string question)
+  {
+    if (!string.IsNullOrWhiteSpace(this._job.TyrePsi))
+      return true;
+    return MessageBox.Show(this.OwnerWin, "Tyre pressure is empty, and the customer sheet prints it.\n\n" + question, "Customer report", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
+  }
+
   private void CollectFields()
   {
     this.StoreBand();
@@ -73,6 +94,7 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
     this._job.Set("build_date", this.BuildDateBox.Text.Trim());
     this._job.Set("vin", this.VinBox.Text.Trim());
     this._job.Set("cal_id", this.CalBox.Text.Trim());
+    this._job.Set("calibration_id", this.CalBox.Text.Trim());
     this._job.Set("work", this.WorkBox.Text.Trim());
     this._job.Set("factory_path", PathFromBox(this.FactoryLogBox));
     this._job.Set("tuned_path", PathFromBox(this.ModifiedLogBox));
@@ -227,6 +249,25 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
     };
   }
 
+  /// <summary>
+  /// The Ignore tick in a checks row: the row's key joins or leaves the job's ignored checks, and
+  /// the panels are run again.
+  /// </summary>
+  private void OnIgnoreCheck(object sender, RoutedEventArgs e)
+  {
+    if (!(sender is CheckBox box) || !(box.DataContext is CheckRow row) || row.Key == null)
+      return;
+    row.Ignored = box.IsChecked == true;
+    HashSet<string> ignored = this._job.IgnoredChecks();
+    if (row.Ignored)
+      ignored.Add(row.Key);
+    else
+      ignored.Remove(row.Key);
+    this._job.SetIgnoredChecks(ignored);
+    this.RefreshPanels();
+    this.PersistJob();
+  }
+
   private void OnBackToDesk(object sender, RoutedEventArgs e)
   {
     this.LeaveJob();
@@ -273,6 +314,15 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
   }
 
   private void OnDataLoad(object sender, RoutedEventArgs e) => this.LoadDataTab();
+
+  /// <summary>The log in DataLogBox slot i: 0 factory, 1 modified, 2 verify.</summary>
+  private RoadRunLog? LogAt(int i) => i switch
+  {
+    0 => this._factory,
+    1 => this._modified,
+    2 => this._verify,
+    _ => null
+  };
 
   private void LoadDataTab()
   {
@@ -423,7 +473,7 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
         if (str != this._sampleSig || this.DataSampleGrid.ItemsSource != this._sampleRows)
         {
           this._sampleSig = str;
-          this._sampleRows = keys.Select<string, SampleCell>((Func<string, SampleCell>) (key => new SampleCell(this.ChannelLabel(key), "—"))).ToList<SampleCell>();
+          this._sampleRows = keys.Select<string, SampleCell>((Func<string, SampleCell>) (key => new SampleCell(JobWorkspaceWindow.ChannelLabel(key), "—"))).ToList<SampleCell>();
           this.DataSampleGrid.ItemsSource = (IEnumerable) this._sampleRows;
         }
       }
@@ -489,7 +539,7 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
       this._playTable = new System.Data.DataTable();
       this._playTable.Columns.Add("Sample");
       foreach (string key in keys)
-        this._playTable.Columns.Add(this.ChannelLabel(key));
+        this._playTable.Columns.Add(JobWorkspaceWindow.ChannelLabel(key));
       this.BindPlayColumns(keys);
       this.DataTable.ItemsSource = (IEnumerable) this._playTable.DefaultView;
     }
@@ -563,7 +613,7 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
     this.DataTable.Columns.Clear();
     this.AddPlayColumn("Sample");
     foreach (string key in keys)
-      this.AddPlayColumn(this.ChannelLabel(key));
+      this.AddPlayColumn(JobWorkspaceWindow.ChannelLabel(key));
     // The frozen columns are Sample plus rpm and speed when present. This only works because
     // SampleKeys puts those two first.
     int play = 1;

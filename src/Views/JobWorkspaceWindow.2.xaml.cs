@@ -89,7 +89,7 @@ public partial class JobWorkspaceWindow : UserControl
         private void StoreStats(PullStats fs, PullStats ms)
         {
             // Stored under the keys "factory" and "tuned", which replace any earlier stats.
-            var s = new JsonObject { ["factory"] = Live(fs), ["tuned"] = Live(ms) };
+            var s = new JsonObject { ["factory"] = PullPeaksJson(fs), ["tuned"] = PullPeaksJson(ms) };
             _job.Data["stats"] = s;
         }
         private LiveSurface LiveSurface()
@@ -345,6 +345,13 @@ public partial class JobWorkspaceWindow : UserControl
             RequestClose?.Invoke();
         }
 
+        /// <summary>The date Complete job stored as ecu_written, shown by the ECU files.</summary>
+        private void ShowEcuWritten()
+        {
+            var written = _job.GetString("ecu_written");
+            if (EcuWrittenLine != null) EcuWrittenLine.Text = string.IsNullOrWhiteSpace(written) ? "" : "ECU written " + written;
+        }
+
         private void OnImportJobPack(object sender, RoutedEventArgs e)
         {
             var dlg = new OpenFileDialog
@@ -481,14 +488,14 @@ public partial class JobWorkspaceWindow : UserControl
                 Directory.CreateDirectory(Path.Combine(staging, "overlay"));
                 Directory.CreateDirectory(Path.Combine(staging, "faults"));
                 File.WriteAllText(Path.Combine(staging, "job.json"), _job.Data.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
-                Copy(PathFromBox(FactoryLogBox), Path.Combine(staging, "logs", "factory.csv"));
-                Copy(PathFromBox(ModifiedLogBox), Path.Combine(staging, "logs", "modified.csv"));
-                Copy(PathFromBox(VerifyLogBox), Path.Combine(staging, "logs", "mid.csv"));
+                CopyFileIfPresent(PathFromBox(FactoryLogBox), Path.Combine(staging, "logs", "factory.csv"));
+                CopyFileIfPresent(PathFromBox(ModifiedLogBox), Path.Combine(staging, "logs", "modified.csv"));
+                CopyFileIfPresent(PathFromBox(VerifyLogBox), Path.Combine(staging, "logs", "mid.csv"));
                 // The ECU copies keep their source extension. For example, a factory file named
                 // stock.bin is stored as ecu/factory.bin.
-                Copy(PathFromBox(FactoryEcuBox), Path.Combine(staging, "ecu", "factory" + Path.GetExtension(PathFromBox(FactoryEcuBox))));
-                Copy(PathFromBox(ModifiedEcuBox), Path.Combine(staging, "ecu", "modified" + Path.GetExtension(PathFromBox(ModifiedEcuBox))));
-                if (IdTextBox != null) Copy(PathFromBox(IdTextBox), Path.Combine(staging, "id.txt"));
+                CopyFileIfPresent(PathFromBox(FactoryEcuBox), Path.Combine(staging, "ecu", "factory" + Path.GetExtension(PathFromBox(FactoryEcuBox))));
+                CopyFileIfPresent(PathFromBox(ModifiedEcuBox), Path.Combine(staging, "ecu", "modified" + Path.GetExtension(PathFromBox(ModifiedEcuBox))));
+                if (IdTextBox != null) CopyFileIfPresent(PathFromBox(IdTextBox), Path.Combine(staging, "id.txt"));
                 CopyPcanIntoPack(staging);
                 // Graphs as PNGs so they attach anywhere.
                 try

@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.IO;
 using System.Text.Json.Nodes;
 using System.Windows;
@@ -6,6 +7,7 @@ using System.Windows.Input;
 using LorleVo.Models;
 using LorleVo.Services.Live;
 using LorleVo.Services.Logs;
+using LorleVo.Services.Overlay;
 
 namespace LorleVo.Views;
 
@@ -50,6 +52,35 @@ public sealed class VisitRow
     public string Phone { get; set; } = "";
     public string Email { get; set; } = "";
     public string Power { get; set; } = "";
+}
+
+/// <summary>
+/// One channel's value at the Data tab's current sample. Value is updated in place as playback
+/// moves, so it tells the grid.
+/// </summary>
+public sealed class SampleCell : INotifyPropertyChanged
+{
+    private string _value;
+
+    public SampleCell(string label, string value)
+    {
+        Label = label;
+        _value = value;
+    }
+
+    public string Label { get; }
+
+    public string Value
+    {
+        get => _value;
+        set
+        {
+            _value = value;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Value)));
+        }
+    }
+
+    public event PropertyChangedEventHandler? PropertyChanged;
 }
 
 /// <summary>
@@ -202,6 +233,86 @@ public partial class JobWorkspaceWindow : UserControl
                 Modified = mS[i] is null ? "—" : digits <= 0 ? mS[i]!.Value.ToString("N0") : mS[i]!.Value.ToString("N" + digits),
             });
         }
+    }
+
+    /// <summary>
+    /// Values of one channel at each SnapshotRpm over the detected pull, read as the calibration
+    /// report's table reads them; all null without a log.
+    /// </summary>
+    private static double?[] Slice(RoadRunLog? log, string channel)
+    {
+        var vals = new double?[SnapshotRpm.Length];
+        if (log is null)
+        {
+            return vals;
+        }
+
+        var (i0, i1) = RoadLoad.DetectPull(log);
+        var pts = RoadLoad.VsRpm(log, channel, i0, i1);
+        if (pts.Count < 2)
+        {
+            pts = RoadLoad.RawVsRpm(log, channel, i0, i1);
+        }
+
+        for (var k = 0; k < SnapshotRpm.Length; k++)
+        {
+            vals[k] = OverlayCharts.AtRpm(pts, SnapshotRpm[k]);
+        }
+
+        return vals;
+    }
+
+    /// <summary>
+    /// Numbers (peak table and values at engine speed) and Checks, from the analysed logs. Run again
+    /// after each analysis, band change and Ignore tick.
+    /// </summary>
+    private void RefreshPanels()
+    {
+        var fs = _factoryStats;
+        var ms = _modifiedStats;
+        var a = new TlNumber { rows = new List<NumberRow>(), snap = new List<NumberRow>() };
+        AddNumberRow("Wheel power", fs?.PeakPowerKw, ms?.PeakPowerKw, 1, " kW", ref a);
+        AddNumberRow("Wheel torque", fs?.PeakTqNm, ms?.PeakTqNm, 0, " Nm", ref a);
+        AddNumberRow("Boost", fs?.PeakBoostPsi, ms?.PeakBoostPsi, 1, " psi", ref a);
+        AddNumberRow("MAP", fs?.PeakMap, ms?.PeakMap, 0, " kPa", ref a);
+        AddNumberRow("Injection volume", fs?.PeakInj, ms?.PeakInj, 1, " mm³/st", ref a);
+        AddNumberRow("Rail pressure", fs?.PeakRail, ms?.PeakRail, 0, " kPa", ref a);
+        AddNumberRow("EGT B1S1", fs?.PeakEgt, ms?.PeakEgt, 0, " °C", ref a);
+        AddNumberRow("Pull duration", fs?.DurationSec, ms?.DurationSec, 1, " s", ref a);
+        AddSnapshotRows("Boost psi", "boost", 1, ref a);
+        AddSnapshotRows("Fuel mm³", "inj_vol", 1, ref a);
+        AddSnapshotRows("Rail kPa", "rail", 0, ref a);
+        AddSnapshotRows("EGT °C", "egt", 0, ref a);
+        AddSnapshotRows("Power kW", "power_kw_wh", 1, ref a);
+        NumbersGrid.ItemsSource = a.rows;
+        SnapshotGrid.ItemsSource = a.snap;
+        // DPF rows carry no key, so they sit under the reviewed checks and cannot be ignored.
+        ChecksGrid.ItemsSource = ReviewedChecks().Concat(LogChecks.Dpf(_factory, _modified)).ToList();
+    }
+
+    /// <summary>Other jobs of the same vehicle, with the peak kW stored on each.</summary>
+    private void RefreshBench()
+    {
+        static string Kw(JobRecord j, string side) =>
+            (double?)(j.Data["stats"] as JsonObject)?[side]?["peak_power_kw"] is double kw ? kw.ToString("0.0") : "—";
+        var vehicle = _job.Vehicle.Trim();
+        BenchList.ItemsSource = _services.Jobs.List()
+            .Where(j => vehicle.Length > 0 && j.Id != _job.Id && string.Equals(j.Vehicle.Trim(), vehicle, StringComparison.OrdinalIgnoreCase))
+            .Select(j => new BenchRow { Job = j, When = j.UpdatedLabel, Who = j.CustomerLabel, FactoryKw = Kw(j, "factory"), ModifiedKw = Kw(j, "tuned") })
+            .ToList();
+    }
+
+    /// <summary>Other jobs with this customer's name, or phone (digits compared).</summary>
+    private void RefreshPreviousVisits()
+    {
+        static string Digits(string s) => new(s.Where(char.IsDigit).ToArray());
+        var name = _job.CustomerName.Trim();
+        var phone = Digits(_job.Phone);
+        VisitsList.ItemsSource = _services.Jobs.List()
+            .Where(j => j.Id != _job.Id && (name.Length > 0 && string.Equals(j.CustomerName.Trim(), name, StringComparison.OrdinalIgnoreCase)
+                                        || phone.Length > 0 && Digits(j.Phone) == phone))
+            .Select(j => new VisitRow { When = j.UpdatedLabel, Rego = j.RegoLabel, Vehicle = j.VehicleLabel, Work = j.Work, Phone = j.Phone, Email = j.Email, Power = j.PowerLabel })
+            .ToList();
     }
 
     internal static JsonObject PullPeaksJson(PullStats? s)

@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using LorleVo.Models;
+using LorleVo.Services;
 using LorleVo.Services.Live;
 using LorleVo.Services.Logs;
 using LorleVo.Services.Overlay;
@@ -160,6 +161,16 @@ namespace LorleVo.Views
             box.ToolTip = string.IsNullOrWhiteSpace(p) ? null : p;
             // ECU dates are refreshed on every path change, including changes to the log boxes.
             RefreshEcuDates();
+        }
+
+        /// <summary>
+        /// The last-write date of each attached ECU file, beside its box; blank when none is on disk.
+        /// </summary>
+        private void RefreshEcuDates()
+        {
+            static string Dated(string path) => File.Exists(path) ? File.GetLastWriteTime(path).ToString("dd/MM/yyyy HH:mm") : "";
+            if (FactoryEcuDate != null) FactoryEcuDate.Text = Dated(PathFromBox(FactoryEcuBox));
+            if (ModifiedEcuDate != null) ModifiedEcuDate.Text = Dated(PathFromBox(ModifiedEcuBox));
         }
 
         private static string PathFromBox(TextBox? box)
@@ -319,6 +330,66 @@ namespace LorleVo.Views
             if (!string.Equals(cur, fromLog, StringComparison.OrdinalIgnoreCase) && VinHint != null)
             {
                 VinHint.Text = "Log file VIN is " + fromLog + ".";
+            }
+        }
+
+        /// <summary>
+        /// A return visit: the newest other job for this VIN whose factory ECU file is still on
+        /// disk. Without ask it is offered once per VIN in VinHint; with ask (a click on that hint)
+        /// it asks, then attaches the file. Nothing is offered while this job has its own.
+        /// </summary>
+        private void OfferReturnFactory(bool ask)
+        {
+            var vin = VehicleLookup.CleanVin(VinBox.Text);
+            if (vin.Length == 0 || vin == PlaceholderVin || PathFromBox(FactoryEcuBox).Length > 0) return;
+            if (!ask)
+            {
+                if (_returnKey == vin) return;
+                _returnKey = vin;
+            }
+            var earlier = _services.Jobs.List().FirstOrDefault(j => j.Id != _job.Id
+                && VehicleLookup.CleanVin(j.Vin) == vin && File.Exists(j.FactoryEcu));
+            if (earlier == null) return;
+            if (!ask)
+            {
+                if (VinHint != null) VinHint.Text = "Return visit: the job of " + earlier.UpdatedLabel + " has this car's factory ECU file. Click here to attach it.";
+                return;
+            }
+            if (MessageBox.Show(OwnerWin, "Attach the factory ECU file from the job of " + earlier.UpdatedLabel + "?\n\n" + earlier.FactoryEcu,
+                    "Return visit", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+            SetPathBox(FactoryEcuBox, earlier.FactoryEcu);
+            PersistJob();
+        }
+
+        private void OnReturnFactory(object sender, System.Windows.Input.MouseButtonEventArgs e) => OfferReturnFactory(true);
+
+        /// <summary>
+        /// Live, DTCs and the PCAN traces all use the car's diagnostic CAN, which the J2534 session
+        /// opens as ISO 15765 at 500 kbit; the hint names it for the VIN on the job.
+        /// </summary>
+        private void ShowBusHint()
+        {
+            if (BusHint == null) return;
+            var vin = VehicleLookup.CleanVin(VinBox.Text);
+            BusHint.Text = vin.Length == 0 ? "" : vin + ": diagnostic CAN on OBD pins 6 and 14, ISO 15765 at 500 kbit. Live and DTCs open it; record PCAN traces on it.";
+        }
+
+        /// <summary>
+        /// AutoGrab lookup by the VIN, else the rego, with the key, region and state from Settings.
+        /// The title fills a blank vehicle box and shows in VinHint, as do errors.
+        /// </summary>
+        private async void OnVehicleLookup(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                var s = _services.Settings.Load();
+                var info = await AutoGrabClient.LookupAsync(VinBox.Text, RegoBox.Text, s.AutograbKey, s.AutograbRegion, s.AutograbState);
+                if (string.IsNullOrWhiteSpace(VehicleBox.Text)) VehicleBox.Text = info.Title;
+                VinHint.Text = info.Title;
+            }
+            catch (Exception ex)
+            {
+                VinHint.Text = ex.Message;
             }
         }
 

@@ -575,6 +575,54 @@ namespace LorleVo.Views
             }
         }
 
+        /// <summary>
+        /// LogChecks.Review of factory against modified with the band's profile and the shop's
+        /// saved profiles; a row whose key is on the job's ignored list comes back Ignored.
+        /// </summary>
+        private List<CheckRow> ReviewedChecks()
+        {
+            var ignored = _job.IgnoredChecks();
+            var rows = LogChecks.Review(_factory, _modified, ActiveCheckProfile, _services.Settings.Load().ShopCheckProfiles);
+            foreach (var row in rows) row.Ignored = row.Key != null && ignored.Contains(row.Key);
+            return rows;
+        }
+
+        /// <summary>True when VN actual reads 0 throughout while VN target moves.</summary>
+        private static bool VnActualFlat(RoadRunLog? log)
+        {
+            var actual = log?["vn_actual"]?.OfType<double>().ToList();
+            var target = log?["vn_target"]?.OfType<double>().ToList();
+            return actual is { Count: > 0 } && target is { Count: > 0 } && actual.All(v => v == 0) && target.Max() - target.Min() > 1;
+        }
+
+        /// <summary>
+        /// The pull's label, rpm span and time over the detected pull, then RoadLoad's throttle,
+        /// gear and sample-rate note; "" without a pull.
+        /// </summary>
+        private static string DescribePull(RoadRunLog? log, PullStats? stats)
+        {
+            if (log == null || stats == null) return "";
+            var (i0, i1) = RoadLoad.DetectPull(log);
+            var quality = RoadLoad.PullQuality(log, i0, i1);
+            return $"{stats.Label} pull {stats.RpmStart:0}–{stats.RpmEnd:0} rpm"
+                + (stats.DurationSec is double s ? $" in {s:0.0} s" : "")
+                + (quality.Length > 0 ? "  ·  " + quality : "");
+        }
+
+        /// <summary>
+        /// The pull-quality banner under the peaks line, tinted as the checks rows are: alert red,
+        /// caution amber, otherwise green. It is hidden when there is no pull to describe.
+        /// </summary>
+        private void ShowPullQuality(string text, int alerts, int warns)
+        {
+            _pullQuality = text;
+            if (PullQualityLine == null) return;
+            PullQualityLine.Text = text;
+            PullQualityLine.Visibility = text.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
+            PullQualityLine.Background = new System.Windows.Media.SolidColorBrush(alerts > 0 ? System.Windows.Media.Color.FromRgb(106, 40, 40)
+                : warns > 0 ? System.Windows.Media.Color.FromRgb(90, 72, 24) : System.Windows.Media.Color.FromRgb(28, 62, 44));
+        }
+
         // The band IS the overlay: it clips the charts and sets the profile
         // that drives checks/action.
         private OverlayBand CurrentBand()
