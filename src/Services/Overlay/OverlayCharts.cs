@@ -307,14 +307,14 @@ namespace LorleVo.Services.Overlay
             // A channel with fewer than two points is skipped and leaves the min and max
             // untouched.
             if(pts.Count<2)return;
-            var line=plot.Add.Scatter(pts.Select(p=>p.rpm).ToArray(),pts.Select(p=>p.v).ToArray());
+            var line=plot.Add.Scatter(pts.Select(p=>p.Rpm).ToArray(),pts.Select(p=>p.Y).ToArray());
             line.LegendText=label;line.Color=Color.FromHex(hex);line.LineWidth=dashed?1.4f:2.4f;
             line.MarkerSize=0;if(dashed)line.LinePattern=ScottPlot.LinePattern.Dotted;
             // Only an actual Y axis object moves the trace to it; any other value leaves it on the
             // left axis.
             if(rightAxis is ScottPlot.IYAxis ya)line.Axes.YAxis=ya;
-            xmin=Math.Min(xmin,pts.Min(p=>p.rpm));xmax=Math.Max(xmax,pts.Max(p=>p.rpm));
-            ymin=Math.Min(ymin,pts.Min(p=>p.v));ymax=Math.Max(ymax,pts.Max(p=>p.v));
+            xmin=Math.Min(xmin,pts.Min(p=>p.Rpm));xmax=Math.Max(xmax,pts.Max(p=>p.Rpm));
+            ymin=Math.Min(ymin,pts.Min(p=>p.Y));ymax=Math.Max(ymax,pts.Max(p=>p.Y));
         }
     }
 }
