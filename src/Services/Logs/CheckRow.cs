@@ -1,6 +1,9 @@
 namespace LorleVo.Services.Logs;
 
-// SKELETON
+/// <summary>
+/// One line of the checks panel: level (info / ok / warn / alert), title and detail. Key names the
+/// check so the job can store it as ignored.
+/// </summary>
 public sealed class CheckRow
 {
     public string? Key { get; init; }
