@@ -44,12 +44,12 @@ public static class SampleLogs
             double x = (rpm - 1500) / 2100;
             double tq = 370 * gain * (1 - 0.5 * (x - 0.3) * (x - 0.3));
             double boost = (6 + 10 * Math.Min(1, x * 2.5)) * gain;
-            double lift = 1 + (gain - 1) * 0.4;
+            double rise = 1 + (gain - 1) * 0.4;
             double[] row =
             {
-                t, rpm, v * 3.6, 100, 60 * lift * tq / (370 * gain), 100.5 + boost * 6.895, 100.5,
-                100.5 + (boost + 0.5) * 6.895, (70_000 + 85_000 * Math.Min(1, x * 1.6)) * lift,
-                (72_000 + 85_000 * Math.Min(1, x * 1.6)) * lift, 450 + 190 * x + (gain - 1) * 200,
+                t, rpm, v * 3.6, 100, 60 * rise * tq / (370 * gain), 100.5 + boost * 6.895, 100.5,
+                100.5 + (boost + 0.5) * 6.895, (70_000 + 85_000 * Math.Min(1, x * 1.6)) * rise,
+                (72_000 + 85_000 * Math.Min(1, x * 1.6)) * rise, 450 + 190 * x + (gain - 1) * 200,
                 420 + 180 * x + (gain - 1) * 200, 88 + 2 * x, 38 + 4 * x, 70 - 25 * x, 30, 4 + 8 * x,
             };
             sb.AppendLine(string.Join(",", row.Select(c => c.ToString("0.##", CultureInfo.InvariantCulture))));
