@@ -12,6 +12,8 @@ internal static class Layout
 {
     [ThreadStatic] public static TextStyle? Style;
     [ThreadStatic] public static int Page;
+    /// <summary>Text lines' alignment (0 left, 1 centre, 2 right), set by the nearest Align around them.</summary>
+    [ThreadStatic] public static int TextAlign;
     public const float Eps = 0.01f;
 }
 
@@ -97,7 +99,10 @@ internal sealed class Border : Container
     }
 }
 
-/// <summary>Places the child at its own size: H/V -1 start, 0 centre, 1 end; null fills that way.</summary>
+/// <summary>
+/// Places the child at its own size: H/V -1 start, 0 centre, 1 end; null fills that way. Lines of
+/// text inside follow H.
+/// </summary>
 internal sealed class Align : Container
 {
     public int? H, V;
@@ -113,7 +118,10 @@ internal sealed class Align : Container
         float h = V == null ? r.Height : Math.Min(s.Height, r.Height);
         float x = r.Left + (H is int hx ? (r.Width - w) * (hx + 1) / 2 : 0);
         float y = r.Top + (V is int vy ? (r.Height - h) * (vy + 1) / 2 : 0);
+        int outer = Layout.TextAlign;
+        Layout.TextAlign = H + 1 ?? outer;
         Child.Draw(canvas, SKRect.Create(x, y, w, h));
+        Layout.TextAlign = outer;
     }
 }
 

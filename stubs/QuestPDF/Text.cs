@@ -49,7 +49,9 @@ internal sealed partial class TextBlock : Node
             var weight = style.Weight!.Value;
             var face = Face(style.Family, weight, style.Italic!.Value);
             // A family without a heavier face is emboldened instead.
-            var font = new SKFont(face, style.Size!.Value) { Embolden = weight >= 600 && face.FontWeight < weight - 150, Subpixel = true };
+            var font = new SKFont(face, style.Size!.Value) { Embolden = weight >= 600 && face.FontWeight < weight - 150, Subpixel = true,
+                // Unhinted metrics: a PDF has no pixel grid to round advances to.
+                Hinting = SKFontHinting.None, LinearMetrics = true };
             var color = SKColor.Parse(style.Color);
             font.GetFontMetrics(out var m);
             float lineHeight = font.Spacing * style.Height!.Value;
@@ -83,7 +85,7 @@ internal sealed partial class TextBlock : Node
                 if (space && line.Runs.Count == 0 && lines.Count > 1 && lines[^2].Runs.Count > 0) continue;
                 var word = token.Value;
                 // A word wider than the whole box is cut where it reaches the edge.
-                while (!space && width > maxWidth && word.Length > 1)
+                while (!space && width > maxWidth + Layout.Eps && word.Length > 1)
                 {
                     int n = Math.Max(1, (int)font.BreakText(word, maxWidth - line.Width));
                     if (n >= word.Length) break;
@@ -122,10 +124,11 @@ internal sealed partial class TextBlock : Node
         {
             float descent = line.Runs.Select(run => run.Font.Metrics.Descent).DefaultIfEmpty(0).Max();
             float baseline = top + (line.Height - line.Ascent - descent) / 2 + line.Ascent;
+            float left = r.Left + (r.Width - Visible(line)) * Layout.TextAlign / 2;
             foreach (var run in line.Runs.Where(run => !string.IsNullOrWhiteSpace(run.Text)))
             {
                 using var paint = new SKPaint { Color = run.Color, IsAntialias = true };
-                canvas.DrawText(run.Text, r.Left + run.X, baseline, SKTextAlign.Left, run.Font, paint);
+                canvas.DrawText(run.Text, left + run.X, baseline, SKTextAlign.Left, run.Font, paint);
             }
             top += line.Height;
         }
