@@ -45,9 +45,10 @@ public sealed class LicenceService
         if (state.MachineId != machineId)
             return new LicenceStatus { Caption = "Trial belongs to another PC · licence key needed" };
 
-        // Days left round up, so a trial started today shows all of TrialDays.
+        // Days left round up, so a trial started today shows all of TrialDays. A first-seen time
+        // in the future leaves more than TrialDays and ends the trial, so no date lengthens it.
         var left = (int)Math.Ceiling(LicenceState.TrialDays - (DateTimeOffset.UtcNow - state.FirstSeenUtc).TotalDays);
-        if (left > 0)
+        if (left > 0 && left <= LicenceState.TrialDays)
             return new LicenceStatus
             {
                 Caption = $"Trial · {left} day{(left == 1 ? "" : "s")} left",

@@ -28,6 +28,8 @@ public class LicenceTests
         var other = new LicenceState { MachineId = "0000-0000-0000-0000", FirstSeenUtc = DateTimeOffset.UtcNow };
         Assert.False(Licence.Evaluate(ended).CanUseApp);
         Assert.False(Licence.Evaluate(other).CanUseApp);
+        ended.FirstSeenUtc = DateTimeOffset.UtcNow.AddDays(30);
+        Assert.False(Licence.Evaluate(ended).CanUseApp);
     }
 
     [Fact]
