@@ -206,21 +206,27 @@ internal sealed class Column : Node
             }
             float gap = head.Count > 0 ? Spacing : 0;
             float room = h - y - gap;
-            if (item.Measure(w, Math.Max(0, room)).Height <= room + Layout.Eps)
+            float ih = item.Measure(w, Math.Max(0, room)).Height;
+            if (ih <= room + Layout.Eps)
             {
                 head.Add(item);
-                y += gap + item.Measure(w, room).Height;
+                y += gap + ih;
                 continue;
             }
             var (a, b) = item.Split(w, Math.Max(0, room), force && head.Count == 0);
             if (a != null) head.Add((Container)a);
             var rest = (b == null ? [] : new[] { (Container)b }).Concat(Items.Skip(i + 1));
-            return (head.Count == 0 ? null : Part(head), Part(rest));
+            return (Part(head), Part(rest));
         }
         return (Part(head), null);
     }
 
-    private Column Part(IEnumerable<Container> items) => new() { Spacing = Spacing, Items = items.ToList() };
+    /// <summary>A column of some of the items; null when there are none, so no blank page follows.</summary>
+    private Column? Part(IEnumerable<Container> items)
+    {
+        var list = items.ToList();
+        return list.Count == 0 ? null : new() { Spacing = Spacing, Items = list };
+    }
 }
 
 internal sealed class Row : Node
@@ -343,12 +349,12 @@ internal sealed class ImageNode(byte[] data) : Node
     {
         if (image == null) return SKSize.Empty;
         float aspect = (float)image.Width / image.Height;
-        bool tall = float.IsFinite(h);
         return Fit switch
         {
-            ImageFit.Stretch when tall => new(w, h),
-            ImageFit.Height when tall => new(Math.Min(h * aspect, w), Math.Min(h * aspect, w) / aspect),
-            ImageFit.Area when tall => w / h > aspect ? new(h * aspect, h) : new(w, w / aspect),
+            ImageFit.Stretch => new(w, h),
+            // By height, but never wider than the box.
+            ImageFit.Height => new(Math.Min(h * aspect, w), Math.Min(h * aspect, w) / aspect),
+            ImageFit.Area => w / h > aspect ? new(h * aspect, h) : new(w, w / aspect),
             _ => new(w, w / aspect),
         };
     }

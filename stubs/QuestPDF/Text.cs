@@ -27,6 +27,7 @@ internal sealed partial class TextBlock : Node
     }
 
     private static readonly ConcurrentDictionary<(string?, int, bool), SKTypeface> Faces = new();
+    private static readonly ConcurrentDictionary<(SKTypeface, float, int), SKFont> Fonts = new();
 
     private static SKTypeface Face(string? family, int weight, bool italic) => Faces.GetOrAdd((family, weight, italic), _ =>
     {
@@ -48,10 +49,13 @@ internal sealed partial class TextBlock : Node
             var style = span.Style.Over(Layout.Style ?? TextStyle.Default).Over(TextStyle.Default);
             var weight = style.Weight!.Value;
             var face = Face(style.Family, weight, style.Italic!.Value);
-            // A family without a heavier face is emboldened instead.
-            var font = new SKFont(face, style.Size!.Value) { Embolden = weight >= 600 && face.FontWeight < weight - 150, Subpixel = true,
+            var font = Fonts.GetOrAdd((face, style.Size!.Value, weight), k => new SKFont(k.Item1, k.Item2)
+            {
+                // A family without a heavier face is emboldened instead.
+                Embolden = k.Item3 >= 600 && k.Item1.FontWeight < k.Item3 - 150,
                 // Unhinted metrics: a PDF has no pixel grid to round advances to.
-                Hinting = SKFontHinting.None, LinearMetrics = true };
+                Subpixel = true, Hinting = SKFontHinting.None, LinearMetrics = true,
+            });
             var color = SKColor.Parse(style.Color);
             font.GetFontMetrics(out var m);
             float lineHeight = font.Spacing * style.Height!.Value;
@@ -82,7 +86,6 @@ internal sealed partial class TextBlock : Node
                     lines.Add(line);
                     Grow(line);
                 }
-                if (space && line.Runs.Count == 0 && lines.Count > 1 && lines[^2].Runs.Count > 0) continue;
                 var word = token.Value;
                 // A word wider than the whole box is cut where it reaches the edge.
                 while (!space && width > maxWidth + Layout.Eps && word.Length > 1)
