@@ -13,6 +13,7 @@ public class OnCarTests
         Assert.Equal(1726.0, J2534Session.DecodeMode01(0x0C, [0x1A, 0xF8]));  // (0x1AF8) / 4 rpm
         Assert.Equal(90.0, J2534Session.DecodeMode01(0x05, [130]));           // 130 − 40 °C
         Assert.Equal(30000.0, J2534Session.DecodeMode01(0x23, [0x0B, 0xB8])); // 3000 × 10 kPa
+        Assert.Equal(630.0, J2534Session.DecodeMode01(0x78, [0x03, 0x1A, 0x2C, 0x1C, 0x20])); // mask, then 0x1A2C / 10 − 40 °C
         Assert.Null(J2534Session.DecodeMode01(0xFE, [1, 2]));
     }
 

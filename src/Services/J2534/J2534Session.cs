@@ -281,8 +281,9 @@ public sealed class J2534Session : IDisposable
     {
         if (data.Length == 0) return null;
         var a = data[0];
-        // Single-byte PIDs ignore b. Two-byte formulas see b as 0 if the reply was short.
+        // Single-byte PIDs ignore b. Two-byte formulas see b (and c) as 0 if the reply was short.
         var b = data.Length > 1 ? data[1] : 0;
+        var c = data.Length > 2 ? data[2] : 0;
         return pid switch
         {
             0x0C => ((a * 256) + b) / 4.0,       // RPM
@@ -296,7 +297,8 @@ public sealed class J2534Session : IDisposable
             0x33 => a,                           // baro
             0x1F => (a * 256) + b,               // run time s
             0x23 => ((a * 256) + b) * 10.0,      // fuel rail kPa
-            0x3C or 0x3D or 0x78 or 0x79 => ((a * 256) + b) / 10.0 - 40,
+            0x3C or 0x3D => ((a * 256) + b) / 10.0 - 40,
+            0x78 or 0x79 => ((b * 256) + c) / 10.0 - 40, // EGT: a is the sensor mask, sensor 1 in b–c
             0x22 => ((a * 256) + b) * 0.079,
             0x42 => ((a * 256) + b) / 1000.0,    // module V
             0x46 => a - 40,                      // ambient
