@@ -190,7 +190,8 @@ public sealed class JobRecord
         && string.IsNullOrWhiteSpace(ModifiedLog);
 
     // ----- Display helpers for the grid -----
-    public string UpdatedLabel => Created?.ToLocalTime().ToString("dd MMM yyyy HH:mm") ?? "—";
+    public string UpdatedLabel => (DateTimeOffset.TryParse(GetString("updated_utc"), System.Globalization.CultureInfo.InvariantCulture,
+        System.Globalization.DateTimeStyles.RoundtripKind, out var updated) ? updated : Created)?.ToLocalTime().ToString("dd MMM yyyy HH:mm") ?? "—";
     public string CustomerLabel => string.IsNullOrWhiteSpace(CustomerName) ? "—" : CustomerName;
     public string RegoLabel => string.IsNullOrWhiteSpace(Rego) ? "—" : Rego;
     public string VinLabel => string.IsNullOrWhiteSpace(Vin) ? "—" : Vin;
@@ -376,8 +377,8 @@ public sealed class JobRecord
                 }
                 return $"{label}: —";
             }
-            // Only the "tuned" side is read here, while PowerLabel also accepts "modified".
-            return Side("factory", "Factory") + Environment.NewLine + Side("tuned", "Modified");
+            // "tuned" is preferred over "modified", as in PowerLabel.
+            return Side("factory", "Factory") + Environment.NewLine + Side(stats["tuned"] is JsonObject ? "tuned" : "modified", "Modified");
         }
         return "No road-load figures stored on this job yet. Charts stay empty until the log overlay is ported — kW is an estimate, not a dyno.";
     }

@@ -72,6 +72,7 @@ public class JobStoreTests
         var older = JobRecord.NewBlank();
         older.Set("customer_name", "Dale Hurst");
         older.Set("vin", "JTMHV05J604123456");
+        older.Set("created_utc", "2020-01-02T03:04:05Z");
         store.Save(older);
         var newer = JobRecord.NewBlank();
         newer.Set("customer_name", "Kim Ng");
@@ -79,6 +80,8 @@ public class JobStoreTests
         store.Save(JobRecord.NewBlank());
 
         Assert.Equal(new[] { newer.Id, older.Id }, store.List().Select(j => j.Id));
+        // The grid's updated column shows the last save, not the creation time.
+        Assert.Equal(DateTimeOffset.Parse(older.GetString("updated_utc")!).ToLocalTime().ToString("dd MMM yyyy HH:mm"), older.UpdatedLabel);
         Assert.Equal(older.Id, Assert.Single(store.Search("hurst jtmhv05j604123456")).Id);
         Assert.Equal(newer.Id, Assert.Single(store.Search("KIM")).Id);
         Assert.Empty(store.Search("hurst kim"));
