@@ -66,6 +66,14 @@ public class LogsTests
             Path.Combine(dir, "Modified_Road_Run-SAMPLE.csv"), 3300);
         Assert.NotNull(session.FactoryStats?.PeakPowerKw);
         Assert.True(session.ModifiedStats?.PeakPowerKw > session.FactoryStats.PeakPowerKw);
+
+        // Speed samples missing inside the pull are bridged, not spread as NaN through the power.
+        var log = RoadRunLog.Load(Path.Combine(dir, "Factory_Road_Run-SAMPLE.csv"));
+        var (i0, i1) = RoadLoad.DetectPull(log);
+        for (var i = (i0 + i1) / 2; i < (i0 + i1) / 2 + 3; i++) log["speed"]![i] = null;
+        RoadLoad.Estimate(log, new VehicleProfile { MassKg = 3300 });
+        Assert.DoesNotContain(log["power_kw_wh"]!, kw => kw is double.NaN);
+        Assert.False(double.IsNaN(RoadLoad.Summarise(log, i0, i1, "Factory").PeakPowerKw!.Value));
     }
 
     [Fact]

@@ -38,6 +38,8 @@ public static class RoadLoad
             smax = NanMax(s);
             smin = NanMin(s);
         }
+        // Missing speed samples are bridged like missing times, so no NaN reaches the smoothing.
+        if (smax is not null) s = InterpolateBoth(s);
 
         var tarr = new double[n];
         bool tie = false;
