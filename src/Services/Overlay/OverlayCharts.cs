@@ -283,11 +283,13 @@ namespace LorleVo.Services.Overlay
             plot.Legend.OutlineColor=Color.FromHex("#323B4A");
             // Pan and zoom stay off so the fixed rpm window and ticks hold.
             try{control.UserInputProcessor.IsEnabled=false;}catch{}
-            // This adds a new handler on each redraw; they all do the same thing, which is to stop
-            // wheel zoom.
-            control.PreviewMouseWheel+=(_,e)=>e.Handled=true;
+            // One handler per control, however often it is redrawn, stops wheel zoom.
+            control.PreviewMouseWheel-=SwallowWheel;
+            control.PreviewMouseWheel+=SwallowWheel;
             control.Focusable=false;
         }
+
+        private static void SwallowWheel(object sender,System.Windows.Input.MouseWheelEventArgs e)=>e.Handled=true;
 
         private static void ResetExtraYAxes(ScottPlot.Plot plot)
         {

@@ -222,8 +222,8 @@ public static class DeskReports
                         tbl.Cell().Background(bg).Border(0.3f).BorderColor("#C5D0DA").Padding(2).Text(n);
                         tbl.Cell().Background(bg).Border(0.3f).BorderColor("#C5D0DA").Padding(2).AlignCenter().Text(FmtVal(a, d, group) + (a is null ? "" : u));
                         tbl.Cell().Background(bg).Border(0.3f).BorderColor("#C5D0DA").Padding(2).AlignCenter().Text(FmtVal(b, d, group) + (b is null ? "" : u));
-                        // The unit is appended even when Delta returns "—".
-                        tbl.Cell().Background(bg).Border(0.3f).BorderColor("#C5D0DA").Padding(2).AlignCenter().Text(Delta(a, b, d, group) + u);
+                        // The unit is left off when Delta returns "—", as in the cells beside it.
+                        tbl.Cell().Background(bg).Border(0.3f).BorderColor("#C5D0DA").Padding(2).AlignCenter().Text(Delta(a, b, d, group) + (a is null || b is null ? "" : u));
                     }
                     H("Channel", ref tbl); H("Factory", ref tbl); H("Modified", ref tbl); H("Delta", ref tbl);
                     C("Wheel power", fs?.PeakPowerKw, ms?.PeakPowerKw, " kW", 1, false, ref tbl, ref row);
