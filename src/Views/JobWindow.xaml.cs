@@ -56,12 +56,12 @@ public partial class JobWindow : Window
         _job.Set("engine", EngineBox.Text.Trim());
         _job.Set("calibration_id", CalBox.Text.Trim());
         _job.Set("notes", NotesBox.Text.Trim());
-        // Blank mass clears it. Otherwise invariant parsing is tried first, then the user's
-        // culture, so both "1450.5" and a local "1450,5" are accepted. An unparsable value stops
-        // before anything is saved or the dialog closes.
+        // Blank mass clears it. Otherwise invariant parsing without group separators is tried
+        // first, then the user's culture, so both "1450.5" and a local "1450,5" are accepted. An
+        // unparsable value stops before anything is saved or the dialog closes.
         if (string.IsNullOrWhiteSpace(MassBox.Text))
             _job.SetMass(null);
-        else if (double.TryParse(MassBox.Text.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out var kg)
+        else if (double.TryParse(MassBox.Text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var kg)
                  || double.TryParse(MassBox.Text.Trim(), NumberStyles.Any, CultureInfo.CurrentCulture, out kg))
             _job.SetMass(kg);
         else

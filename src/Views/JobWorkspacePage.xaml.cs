@@ -48,11 +48,12 @@ public partial class JobWorkspaceWindow
         if (string.IsNullOrWhiteSpace(_job.Status) || _job.Status == "—")
             _job.Set("status", "in progress");
         CollectJobCard();
-        // Blank clears the mass. Otherwise the invariant culture is tried first, so "1450.5" reads
-        // as 1450.5 anywhere; the current culture is the fallback for input such as "1450,5". If
-        // neither parses, the method returns before anything is saved.
+        // Blank clears the mass. Otherwise the invariant culture is tried first, without group
+        // separators, so "1450.5" reads as 1450.5 anywhere; the current culture is the fallback
+        // for input such as "1450,5". If neither parses, the method returns before anything is
+        // saved.
         if (string.IsNullOrWhiteSpace(MassBox.Text)) _job.SetMass(null);
-        else if (double.TryParse(MassBox.Text.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out var mv)
+        else if (double.TryParse(MassBox.Text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var mv)
                || double.TryParse(MassBox.Text.Trim(), NumberStyles.Any, CultureInfo.CurrentCulture, out mv))
             _job.SetMass(mv);
         else { MessageBox.Show(Window.GetWindow(this), "Mass must be a number in kilograms, or blank.", "Job",

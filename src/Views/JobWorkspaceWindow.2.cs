@@ -158,9 +158,10 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
       else
       {
         double result;
-        // The invariant culture is tried first, so its reading wins. The current culture is used
-        // only when that parse fails. An unparsable entry leaves the stored mass unchanged.
-        if (double.TryParse(this.MassBox.Text.Trim(), NumberStyles.Any, (IFormatProvider) CultureInfo.InvariantCulture, out result) || double.TryParse(this.MassBox.Text.Trim(), NumberStyles.Any, (IFormatProvider) CultureInfo.CurrentCulture, out result))
+        // The invariant culture, without group separators, is tried first, so its reading wins.
+        // The current culture is used only when that parse fails. An unparsable entry leaves the
+        // stored mass unchanged.
+        if (double.TryParse(this.MassBox.Text.Trim(), NumberStyles.Float, (IFormatProvider) CultureInfo.InvariantCulture, out result) || double.TryParse(this.MassBox.Text.Trim(), NumberStyles.Any, (IFormatProvider) CultureInfo.CurrentCulture, out result))
           this._job.SetMass(new double?(result));
       }
       // A blank status or a lone dash is saved as "in progress".
@@ -169,8 +170,9 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
       this._services.Jobs.Save(this._job);
       this.WritePcanMeta();
     }
-    catch
+    catch (Exception ex)
     {
+      MessageBox.Show(Window.GetWindow((DependencyObject)this), "The job was not saved:\n" + ex.Message, "Save job", MessageBoxButton.OK, MessageBoxImage.Exclamation);
     }
   }
 
@@ -193,7 +195,6 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
   private void OnCloseJob(object sender, RoutedEventArgs e)
   {
     this.LeaveJob();
-    this.RequestClose?.Invoke();
     this.RequestClose?.Invoke();
   }
 
@@ -272,7 +273,6 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
   {
     this.LeaveJob();
     this.OnWorkspaceClosed(sender, e);
-    this.RequestClose?.Invoke();
     this.RequestClose?.Invoke();
   }
 

@@ -135,9 +135,11 @@ namespace LorleVo.Views
             LiveStatus.Text = _services.J2534.StatusText;
             // The Activated hook reruns the log check each time the owning window regains focus,
             // so logs changed on disk while another program was in front are picked up. It is
-            // attached on every Loaded event, so a control loaded more than once adds one handler
-            // per load.
-            Loaded += (_, _) => { ResolveMissingLogs(); TryAnalyse(); OfferReturnFactory(false); RefreshBench(); var win = OwnerWin; if (win != null) win.Activated += (_, _) => RefreshIfLogsChanged(); };
+            // attached on each Loaded event and detached on Unloaded, so there is one at a time.
+            EventHandler onActivated = (_, _) => RefreshIfLogsChanged();
+            Window? activatedWin = null;
+            Loaded += (_, _) => { ResolveMissingLogs(); TryAnalyse(); OfferReturnFactory(false); RefreshBench(); activatedWin = OwnerWin; if (activatedWin != null) activatedWin.Activated += onActivated; };
+            Unloaded += (_, _) => { if (activatedWin != null) activatedWin.Activated -= onActivated; };
             FillOverlayBand();
             // Analysis runs straight away only when a log path is known, either from the saved job
             // or from the text boxes. Otherwise it waits for the Loaded handler or a browse.

@@ -478,11 +478,11 @@ namespace LorleVo.Views
                 }
 
                 double mass = 0;
-                // The current culture is tried first; a zero or negative result is retried with
-                // the invariant culture. For example, "3300.5" on a comma-decimal system is
-                // retried the invariant way. A mass that still isn't positive stays 0 and produces
-                // the prompt below.
-                double.TryParse(MassBox.Text.Trim(), NumberStyles.Any, CultureInfo.CurrentCulture, out mass);
+                // The current culture is tried first, without group separators; a zero or
+                // negative result is retried with the invariant culture. For example, "3300.5" on
+                // a comma-decimal system is retried the invariant way. A mass that still isn't
+                // positive stays 0 and produces the prompt below.
+                double.TryParse(MassBox.Text.Trim(), NumberStyles.Float, CultureInfo.CurrentCulture, out mass);
                 if (mass <= 0) double.TryParse(MassBox.Text.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out mass);
 
                 var profile = new VehicleProfile { MassKg = mass };
@@ -754,7 +754,7 @@ namespace LorleVo.Views
             double mass = 0;
             // This uses the same culture fallback as TryAnalyse, so both give the same mass from
             // the same text.
-            double.TryParse(MassBox.Text.Trim(), NumberStyles.Any, CultureInfo.CurrentCulture, out mass);
+            double.TryParse(MassBox.Text.Trim(), NumberStyles.Float, CultureInfo.CurrentCulture, out mass);
             if (mass <= 0) double.TryParse(MassBox.Text.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out mass);
             return OverlaySession.Analyse(PathFromBox(FactoryLogBox), PathFromBox(ModifiedLogBox), mass);
         }
