@@ -17,6 +17,7 @@ public partial class HomeWindow : Window
     /// Shared service hub; every list, licence and settings read in this window goes through it.
     /// </summary>
     private readonly AppServices _services;
+    private bool _firstPaintDone;
 
     public HomeWindow(AppServices services)
     {
@@ -79,9 +80,11 @@ public partial class HomeWindow : Window
 
     private void ReloadHistory()
     {
-        // First paint must not wait on WPF bindings or require pressing Search.
-        if (_services.Jobs.List().Count == 0)
+        // First paint must not wait on WPF bindings or require pressing Search. Only the first
+        // load brings removed jobs back into an empty list, so deleting the last job sticks.
+        if (!_firstPaintDone && _services.Jobs.List().Count == 0)
             _services.Jobs.RestoreRemoved();
+        _firstPaintDone = true;
         // The current search text filters the rows, so reloads after delete or settings keep the
         // user's filter.
         var rows = _services.Jobs.Search(SearchBox.Text);
@@ -186,17 +189,22 @@ public partial class HomeWindow : Window
         WorkspaceHost.Visibility = Visibility.Visible;
         WorkspaceHost.Content = keepWs;
         UpdateLayout();
-        // A failure capturing settings is swallowed so the home capture already written is kept.
+        // A failure capturing settings is swallowed so the home capture already written is kept;
+        // the settings window is closed either way.
+        SettingsWindow? s = null;
         try
         {
-            var s = new SettingsWindow(_services) { Owner = this, ShowInTaskbar = false };
+            s = new SettingsWindow(_services) { Owner = this, ShowInTaskbar = false };
             s.Show();
             s.UpdateLayout();
             ScreenshotPack.CaptureElement(s, Path.Combine(dir, "08-settings.png"));
-            s.Close();
         }
         catch
         {
+        }
+        finally
+        {
+            s?.Close();
         }
     }
 
@@ -250,11 +258,13 @@ public partial class HomeWindow : Window
         try
         {
             var dir = ScreenshotPack.CaptureHome(this, _services.Paths.LocalDeskRoot);
+            var saved = "Home + Settings";
+            SettingsWindow? s = null;
             try
             {
                 // Placed far off-screen so the settings window can be captured without flashing in
                 // front of the user.
-                var s = new SettingsWindow(_services)
+                s = new SettingsWindow(_services)
                 {
                     Owner = this,
                     WindowStartupLocation = WindowStartupLocation.Manual,
@@ -262,13 +272,17 @@ public partial class HomeWindow : Window
                 };
                 s.Show();
                 ScreenshotPack.CaptureElement(s, Path.Combine(dir, "08-settings.png"));
-                s.Close();
             }
-            catch
+            catch (Exception ex)
             {
-                // ignore
+                // The home capture is kept; the message says the settings image is missing.
+                saved = "Home only (Settings failed: " + ex.Message + ")";
             }
-            MessageBox.Show(this, $"Saved Home + Settings to\n{dir}", "Shot pack",
+            finally
+            {
+                s?.Close();
+            }
+            MessageBox.Show(this, $"Saved {saved} to\n{dir}", "Shot pack",
                 MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch (Exception ex)
