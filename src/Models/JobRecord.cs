@@ -190,8 +190,13 @@ public sealed class JobRecord
         && string.IsNullOrWhiteSpace(ModifiedLog);
 
     // ----- Display helpers for the grid -----
-    public string UpdatedLabel => (DateTimeOffset.TryParse(GetString("updated_utc"), System.Globalization.CultureInfo.InvariantCulture,
-        System.Globalization.DateTimeStyles.RoundtripKind, out var updated) ? updated : Created)?.ToLocalTime().ToString("dd MMM yyyy HH:mm") ?? "—";
+    /// <summary>Last saved: updated_utc, which every Save writes, else Created for a file that has none.</summary>
+    public DateTimeOffset? Updated =>
+        DateTimeOffset.TryParse(GetString("updated_utc"), System.Globalization.CultureInfo.InvariantCulture,
+            System.Globalization.DateTimeStyles.RoundtripKind, out var updated)
+            ? updated
+            : Created;
+    public string UpdatedLabel => Updated?.ToLocalTime().ToString("dd MMM yyyy HH:mm") ?? "—";
     public string CustomerLabel => string.IsNullOrWhiteSpace(CustomerName) ? "—" : CustomerName;
     public string RegoLabel => string.IsNullOrWhiteSpace(Rego) ? "—" : Rego;
     public string VinLabel => string.IsNullOrWhiteSpace(Vin) ? "—" : Vin;

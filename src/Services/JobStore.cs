@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -155,15 +154,8 @@ public sealed class JobStore
         return job;
     }
 
-    /// <summary>
-    /// Newest means last saved: updated_utc, which every Save writes, else Created for a file
-    /// that has none.
-    /// </summary>
-    private static DateTimeOffset Newest(JobRecord job) =>
-        DateTimeOffset.TryParse(job.GetString("updated_utc"), CultureInfo.InvariantCulture,
-            DateTimeStyles.RoundtripKind, out var updated)
-            ? updated
-            : job.Created ?? DateTimeOffset.MinValue;
+    /// <summary>Newest means last saved (JobRecord.Updated).</summary>
+    private static DateTimeOffset Newest(JobRecord job) => job.Updated ?? DateTimeOffset.MinValue;
 
     /// <summary>The path itself when nothing is there, else the first free name-2, name-3, ...</summary>
     private static string FreeName(string path)
