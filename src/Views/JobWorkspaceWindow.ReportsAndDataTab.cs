@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
@@ -7,7 +6,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using ScottPlot;
@@ -18,7 +16,7 @@ using LorleVo.Services.Overlay;
 using LorleVo.Services.Reports;
 namespace LorleVo.Views;
 
-public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+public partial class JobWorkspaceWindow : UserControl
 {
   private void PrintPdf(bool customer)
   {
@@ -31,23 +29,23 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
         return;
       OverlaySession overlay = CurrentOverlay();
       // The file name uses the rego when there is one, and falls back to the job id.
-      string str1 = customer ? "Customer_Report-" + (_job.Rego.Length > 0 ? _job.Rego : _job.Id) + ".pdf" : "Calibration_Report-" + (_job.Rego.Length > 0 ? _job.Rego : _job.Id) + ".pdf";
-      string str2 = AskPdfPath(customer ? "Save customer report" : "Save calibration report", str1);
-      if (str2 == null)
+      string fileName = customer ? "Customer_Report-" + (_job.Rego.Length > 0 ? _job.Rego : _job.Id) + ".pdf" : "Calibration_Report-" + (_job.Rego.Length > 0 ? _job.Rego : _job.Id) + ".pdf";
+      string? path = AskPdfPath(customer ? "Save customer report" : "Save calibration report", fileName);
+      if (path == null)
         return;
       if (customer)
-        DeskReports.WriteCustomer(_job, overlay, str2);
+        DeskReports.WriteCustomer(_job, overlay, path);
       else
-        DeskReports.WriteCalibration(_job, overlay, str2);
+        DeskReports.WriteCalibration(_job, overlay, path);
       // The job is saved only after the PDF has been written, so a failed write leaves the saved
       // job untouched.
       PersistJob();
-      MessageBox.Show(Window.GetWindow((DependencyObject)this), "Saved to:\n" + str2, customer ? "Customer report" : "Calibration report", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+      MessageBox.Show(Window.GetWindow(this), "Saved to:\n" + path, customer ? "Customer report" : "Calibration report", MessageBoxButton.OK, MessageBoxImage.Asterisk);
     }
     catch (Exception ex)
     {
       // The innermost exception's message is shown, so the user sees the underlying cause.
-      MessageBox.Show(Window.GetWindow((DependencyObject)this), ex.GetBaseException().Message, "PDF", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+      MessageBox.Show(Window.GetWindow(this), ex.GetBaseException().Message, "PDF", MessageBoxButton.OK, MessageBoxImage.Exclamation);
     }
   }
 
@@ -153,16 +151,16 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
       }
       if (string.IsNullOrWhiteSpace(this.MassBox.Text))
       {
-        this._job.SetMass(new double?());
+        this._job.SetMass(null);
       }
       else
       {
-        double result;
+        double mass;
         // The invariant culture, without group separators, is tried first, so its reading wins.
         // The current culture is used only when that parse fails. An unparsable entry leaves the
         // stored mass unchanged.
-        if (double.TryParse(this.MassBox.Text.Trim(), NumberStyles.Float, (IFormatProvider) CultureInfo.InvariantCulture, out result) || double.TryParse(this.MassBox.Text.Trim(), NumberStyles.Any, (IFormatProvider) CultureInfo.CurrentCulture, out result))
-          this._job.SetMass(new double?(result));
+        if (double.TryParse(this.MassBox.Text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out mass) || double.TryParse(this.MassBox.Text.Trim(), NumberStyles.Any, CultureInfo.CurrentCulture, out mass))
+          this._job.SetMass(mass);
       }
       // A blank status or a lone dash is saved as "in progress".
       if (string.IsNullOrWhiteSpace(this._job.Status) || this._job.Status == "—")
@@ -172,22 +170,22 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
     }
     catch (Exception ex)
     {
-      MessageBox.Show(Window.GetWindow((DependencyObject)this), "The job was not saved:\n" + ex.Message, "Save job", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+      MessageBox.Show(Window.GetWindow(this), "The job was not saved:\n" + ex.Message, "Save job", MessageBoxButton.OK, MessageBoxImage.Exclamation);
     }
   }
 
   private bool Flag(string key)
   {
-    string str = this._job.GetString(key);
+    string? value = this._job.GetString(key);
     // Only "1", "true" and "True" count as set. Anything else, including other casings, is false.
-    return str == "1" || str == "true" || str == "True";
+    return value == "1" || value == "true" || value == "True";
   }
 
   private void OnOpenPullMenu(object sender, RoutedEventArgs e)
   {
     if (!(sender is Button button) || button.ContextMenu == null)
       return;
-    button.ContextMenu.PlacementTarget = (UIElement) button;
+    button.ContextMenu.PlacementTarget = button;
     button.ContextMenu.Placement = PlacementMode.Bottom;
     button.ContextMenu.IsOpen = true;
   }
@@ -239,14 +237,14 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
     // level is transparent.
     e.Row.Background = check.Level switch
     {
-      "alert" => (System.Windows.Media.Brush) new SolidColorBrush(System.Windows.Media.Color.FromRgb((byte) 106, (byte) 40, (byte) 40)),
-      "ALERT" => (System.Windows.Media.Brush) new SolidColorBrush(System.Windows.Media.Color.FromRgb((byte) 106, (byte) 40, (byte) 40)),
-      "warn" => (System.Windows.Media.Brush) new SolidColorBrush(System.Windows.Media.Color.FromRgb((byte) 90, (byte) 72, (byte) 24)),
-      "WARN" => (System.Windows.Media.Brush) new SolidColorBrush(System.Windows.Media.Color.FromRgb((byte) 90, (byte) 72, (byte) 24)),
-      "WARNING" => (System.Windows.Media.Brush) new SolidColorBrush(System.Windows.Media.Color.FromRgb((byte) 90, (byte) 72, (byte) 24)),
-      "ok" => (System.Windows.Media.Brush) new SolidColorBrush(System.Windows.Media.Color.FromRgb((byte) 28, (byte) 62, (byte) 44)),
-      "OK" => (System.Windows.Media.Brush) new SolidColorBrush(System.Windows.Media.Color.FromRgb((byte) 28, (byte) 62, (byte) 44)),
-      _ => (System.Windows.Media.Brush) System.Windows.Media.Brushes.Transparent
+      "alert" => new SolidColorBrush(System.Windows.Media.Color.FromRgb(106, 40, 40)),
+      "ALERT" => new SolidColorBrush(System.Windows.Media.Color.FromRgb(106, 40, 40)),
+      "warn" => new SolidColorBrush(System.Windows.Media.Color.FromRgb(90, 72, 24)),
+      "WARN" => new SolidColorBrush(System.Windows.Media.Color.FromRgb(90, 72, 24)),
+      "WARNING" => new SolidColorBrush(System.Windows.Media.Color.FromRgb(90, 72, 24)),
+      "ok" => new SolidColorBrush(System.Windows.Media.Color.FromRgb(28, 62, 44)),
+      "OK" => new SolidColorBrush(System.Windows.Media.Color.FromRgb(28, 62, 44)),
+      _ => System.Windows.Media.Brushes.Transparent
     };
   }
 
@@ -280,22 +278,22 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
   {
     if (this.DataChannels == null)
       return;
-    HashSet<string> want = new HashSet<string>((IEnumerable<string>) keys);
+    HashSet<string> want = new HashSet<string>(keys);
     try
     {
       // Extended selection is needed to select several channels. If that fails, the first wanted
       // channel is selected alone.
       this.DataChannels.SelectionMode = SelectionMode.Extended;
       this.DataChannels.SelectedItems.Clear();
-      foreach (object obj in (IEnumerable) this.DataChannels.Items)
+      foreach (object item in this.DataChannels.Items)
       {
-        if (obj is ChannelPick pick && want.Contains(pick.Key))
-          this.DataChannels.SelectedItems.Add((object) pick);
+        if (item is ChannelPick pick && want.Contains(pick.Key))
+          this.DataChannels.SelectedItems.Add(pick);
       }
     }
     catch
     {
-      this.DataChannels.SelectedItem = (object) this.DataChannels.Items.OfType<ChannelPick>().FirstOrDefault<ChannelPick>((Func<ChannelPick, bool>) (p => want.Contains(p.Key)));
+      this.DataChannels.SelectedItem = this.DataChannels.Items.OfType<ChannelPick>().FirstOrDefault(p => want.Contains(p.Key));
     }
   }
 
@@ -334,13 +332,13 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
     {
       // The fallback order is modified (1), then verify (2), then factory (0). It gives -1 when
       // the job has no log at all.
-      int num = this._modified != null ? 1 : (this._verify != null ? 2 : (this._factory != null ? 0 : -1));
+      int fallback = this._modified != null ? 1 : (this._verify != null ? 2 : (this._factory != null ? 0 : -1));
       // This stops after moving the selection and leaves loading to the selection change. When the
       // wanted slot is already selected, or there is nothing to fall back to, it goes on to show
       // the empty state.
-      if (num >= 0 && num != i)
+      if (fallback >= 0 && fallback != i)
       {
-        this.DataLogBox.SelectedIndex = num;
+        this.DataLogBox.SelectedIndex = fallback;
         return;
       }
     }
@@ -362,33 +360,33 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
       this._dataRows = Array.Empty<int>();
       this._sampleRows.Clear();
       if (this.DataSampleGrid != null)
-        this.DataSampleGrid.ItemsSource = (IEnumerable) null;
-      this.DataTable.ItemsSource = (IEnumerable) null;
+        this.DataSampleGrid.ItemsSource = null;
+      this.DataTable.ItemsSource = null;
     }
     else
     {
-      foreach (ChannelPick c in (IEnumerable<ChannelPick>) ChannelCatalog)
+      foreach (ChannelPick c in ChannelCatalog)
       {
         if (this._dataLog[c.Key] != null)
-          this.DataChannels.Items.Add((object) c);
+          this.DataChannels.Items.Add(c);
       }
       if (this.DataChannels.Items.Count > 0)
       {
-        foreach (ChannelPick channelPick in this.DataChannels.Items.OfType<ChannelPick>())
-          channelPick.IsOn = ((IEnumerable<string>) RoadPullChannels).Contains<string>(channelPick.Key);
+        foreach (ChannelPick pick in this.DataChannels.Items.OfType<ChannelPick>())
+          pick.IsOn = RoadPullChannels.Contains(pick.Key);
         this.SelectDataChannels(RoadPullChannels);
       }
       this.RebuildDataRows();
       // The slider runs over positions in _dataRows, not raw log rows. It is zero when no row
       // passes the band.
-      this.DataSlider.Maximum = (double) Math.Max(0, this._dataRows.Length - 1);
+      this.DataSlider.Maximum = Math.Max(0, this._dataRows.Length - 1);
       this._dataIndex = 0;
       this.DataSlider.Value = 0.0;
       this.ShowDataSample();
       // Boost is the default plot channel only when nothing has been chosen yet.
       if (this.DataPlotChannel != null && this.DataPlotChannel.SelectedIndex < 0)
-        this.DataPlotChannel.SelectedItem = (object) ChannelCatalog.FirstOrDefault<ChannelPick>((Func<ChannelPick, bool>) (c => c.Key == "boost"));
-      this.OnDataPlot((object) this, new RoutedEventArgs());
+        this.DataPlotChannel.SelectedItem = ChannelCatalog.FirstOrDefault(c => c.Key == "boost");
+      this.OnDataPlot(this, new RoutedEventArgs());
     }
   }
 
@@ -438,7 +436,7 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
       // _playStep is set only around the slider assignment. ShowDataSample, reached through the
       // seek handler, can then tell a playback tick from a user drag.
       this._playStep = true;
-      this.DataSlider.Value = (double) this._dataIndex;
+      this.DataSlider.Value = this._dataIndex;
       this._playStep = false;
     }
   }
@@ -455,39 +453,39 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
     {
       // The clamp protects against _dataIndex going stale when the row list shrinks, for example
       // after the band changes.
-      int num1 = Math.Clamp(this._dataIndex, 0, this._dataRows.Length - 1);
-      int index = this._dataRows[num1];
+      int position = Math.Clamp(this._dataIndex, 0, this._dataRows.Length - 1);
+      int row = this._dataRows[position];
       if (this.CurrentBand().Clip)
       {
         CheckProfiles.RpmWindow w = this.ClipBand();
-        this.DataPosLine.Text = "Sample " + (num1 + 1).ToString() + " / " + this._dataRows.Length.ToString() + "  ·  " + w.Low.ToString((IFormatProvider) CultureInfo.InvariantCulture) + "–" + w.High.ToString((IFormatProvider) CultureInfo.InvariantCulture) + " rpm";
+        this.DataPosLine.Text = "Sample " + (position + 1).ToString() + " / " + this._dataRows.Length.ToString() + "  ·  " + w.Low.ToString(CultureInfo.InvariantCulture) + "–" + w.High.ToString(CultureInfo.InvariantCulture) + " rpm";
       }
       else
-        this.DataPosLine.Text = $"Sample {num1 + 1} / {this._dataRows.Length}";
+        this.DataPosLine.Text = $"Sample {position + 1} / {this._dataRows.Length}";
       List<string> keys = this.SampleKeys();
-      string str = string.Join("\n", (IEnumerable<string>) keys);
+      string sig = string.Join("\n", keys);
       if (this.DataSampleGrid != null)
       {
         // The sample rows are rebuilt only when the chosen channels change or the grid is showing
         // another source. Otherwise only their values are updated in place.
-        if (str != this._sampleSig || this.DataSampleGrid.ItemsSource != this._sampleRows)
+        if (sig != this._sampleSig || this.DataSampleGrid.ItemsSource != this._sampleRows)
         {
-          this._sampleSig = str;
-          this._sampleRows = keys.Select<string, SampleCell>((Func<string, SampleCell>) (key => new SampleCell(JobWorkspaceWindow.ChannelLabel(key), "—"))).ToList<SampleCell>();
-          this.DataSampleGrid.ItemsSource = (IEnumerable) this._sampleRows;
+          this._sampleSig = sig;
+          this._sampleRows = keys.Select(key => new SampleCell(ChannelLabel(key), "—")).ToList();
+          this.DataSampleGrid.ItemsSource = this._sampleRows;
         }
       }
       // Both counts bound the loop because _sampleRows can lag behind keys when DataSampleGrid is
       // absent.
-      for (int index1 = 0; index1 < keys.Count && index1 < this._sampleRows.Count; ++index1)
-        this._sampleRows[index1].Value = SampleText(this._dataLog, keys[index1], index);
+      for (int k = 0; k < keys.Count && k < this._sampleRows.Count; ++k)
+        this._sampleRows[k].Value = SampleText(this._dataLog, keys[k], row);
       this.MoveDataCursor();
       // During playback only every other tick refreshes the scrolling table, and only while the
       // channel set is unchanged. Slider moves made by the user leave _playStep false, so they
       // always refresh it.
-      if (this._playStep && this._playTick % 2 == 1 && str == this._playSig)
+      if (this._playStep && this._playTick % 2 == 1 && sig == this._playSig)
         return;
-      this.UpdatePlayTable(keys, str, num1);
+      this.UpdatePlayTable(keys, sig, position);
     }
   }
 
@@ -498,33 +496,31 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
     {
       // This reads the multi-selection. If the list refuses that, the single SelectedItem is used
       // instead.
-      source = this.DataChannels.SelectedItems.Cast<object>().Select<object, string>((Func<object, string>) new Func<object, string>(JobWorkspaceWindow.ChannelKey)).Where<string>((Func<string, bool>) (k => k.Length > 0)).ToList<string>();
+      source = this.DataChannels.SelectedItems.Cast<object>().Select(ChannelKey).Where(k => k.Length > 0).ToList();
     }
     catch
     {
-      string str = JobWorkspaceWindow.ChannelKey((object) this.DataChannels.SelectedItem);
-      List<string> stringList;
-      if (str == null || str.Length <= 0)
-        stringList = new List<string>();
+      string key = ChannelKey(this.DataChannels.SelectedItem);
+      if (key == null || key.Length <= 0)
+        source = new List<string>();
       else
-        stringList = new List<string>() { str };
-      source = stringList;
+        source = new List<string>() { key };
     }
     // With nothing selected, the first eight available channels are shown.
     if (source.Count == 0)
-      source = this.DataChannels.Items.Cast<object>().Select<object, string>((Func<object, string>) new Func<object, string>(JobWorkspaceWindow.ChannelKey)).Take<string>(8).ToList<string>();
+      source = this.DataChannels.Items.Cast<object>().Select(ChannelKey).Take(8).ToList();
     List<string> keys = new List<string>();
     // rpm and speed always come first when chosen. BindPlayColumns relies on this to freeze them
     // next to the Sample column.
-    foreach (string str in new string[2]{ "rpm", "speed" })
+    foreach (string key in new[] { "rpm", "speed" })
     {
-      if (source.Contains(str))
-        keys.Add(str);
+      if (source.Contains(key))
+        keys.Add(key);
     }
-    foreach (string str in source)
+    foreach (string key in source)
     {
-      if (!keys.Contains(str))
-        keys.Add(str);
+      if (!keys.Contains(key))
+        keys.Add(key);
     }
     return keys;
   }
@@ -539,9 +535,9 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
       this._playTable = new System.Data.DataTable();
       this._playTable.Columns.Add("Sample");
       foreach (string key in keys)
-        this._playTable.Columns.Add(JobWorkspaceWindow.ChannelLabel(key));
+        this._playTable.Columns.Add(ChannelLabel(key));
       this.BindPlayColumns(keys);
-      this.DataTable.ItemsSource = (IEnumerable) this._playTable.DefaultView;
+      this.DataTable.ItemsSource = this._playTable.DefaultView;
     }
     int count = this._dataRows.Length;
     int rows = Math.Min(15, count);
@@ -557,17 +553,17 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
     // This picks a 15-row window that puts the current sample eighth, with seven rows before it,
     // and keeps the window inside the row list. With 100 rows, i = 50 shows 43..57, i = 3 shows
     // 0..14 and i = 98 shows 85..99.
-    int num1 = Math.Max(0, Math.Min(i - 7, count - rows));
-    // This is the last row index in the window. It stays inside _dataRows because num1 is at most
+    int first = Math.Max(0, Math.Min(i - 7, count - rows));
+    // This is the last row index in the window. It stays inside _dataRows because first is at most
     // count - rows.
-    int num2 = num1 + rows - 1;
-    for (int index1 = num1; index1 <= num2; ++index1)
+    int last = first + rows - 1;
+    for (int position = first; position <= last; ++position)
     {
-      int row = this._dataRows[index1];
-      DataRow dataRow = this._playTable.Rows[index1 - num1];
-      dataRow[0] = (object) row.ToString();
-      for (int index2 = 0; index2 < keys.Count; ++index2)
-        dataRow[index2 + 1] = (object) Cell(this._dataLog, keys[index2], row);
+      int row = this._dataRows[position];
+      DataRow dataRow = this._playTable.Rows[position - first];
+      dataRow[0] = row.ToString();
+      for (int k = 0; k < keys.Count; ++k)
+        dataRow[k + 1] = Cell(this._dataLog, keys[k], row);
     }
   }
 
@@ -591,16 +587,16 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
       {
         // In clip mode only rows whose rpm lies inside the band are kept. Rows with no rpm value
         // are always dropped.
-        double?[] sourceArray = this._dataLog["rpm"];
+        double?[]? rpms = this._dataLog["rpm"];
         CheckProfiles.RpmWindow rpmWindow = this.ClipBand();
-        List<int> intList = new List<int>();
+        List<int> rows = new List<int>();
         for (int index = 0; index < this._dataLog.Count; ++index)
         {
-          double? rpm = sourceArray == null || index >= sourceArray.Length ? new double?() : sourceArray[index];
+          double? rpm = rpms == null || index >= rpms.Length ? null : rpms[index];
           if (rpm.HasValue && rpmWindow.Contains(rpm.Value))
-            intList.Add(index);
+            rows.Add(index);
         }
-        this._dataRows = intList.ToArray();
+        this._dataRows = rows.ToArray();
       }
     }
   }
@@ -608,36 +604,36 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
   private void BindPlayColumns(List<string> keys)
   {
     this.DataTable.AutoGenerateColumns = false;
-    this.DataTable.ItemsSource = (IEnumerable) null;
+    this.DataTable.ItemsSource = null;
     this.DataTable.FrozenColumnCount = 0;
     this.DataTable.Columns.Clear();
     this.AddPlayColumn("Sample");
     foreach (string key in keys)
-      this.AddPlayColumn(JobWorkspaceWindow.ChannelLabel(key));
+      this.AddPlayColumn(ChannelLabel(key));
     // The frozen columns are Sample plus rpm and speed when present. This only works because
     // SampleKeys puts those two first.
-    int play = 1;
+    int frozen = 1;
     if (keys.Contains("rpm"))
-      ++play;
+      ++frozen;
     if (keys.Contains("speed"))
-      ++play;
-    this.DataTable.FrozenColumnCount = Math.Min(play, this.DataTable.Columns.Count);
+      ++frozen;
+    this.DataTable.FrozenColumnCount = Math.Min(frozen, this.DataTable.Columns.Count);
   }
 
   private void AddPlayColumn(string name)
   {
-    double playColumnWidth = this.PlayColumnWidth(name);
-    this.DataTable.Columns.Add((DataGridColumn) new DataGridTextColumn()
+    double width = this.PlayColumnWidth(name);
+    this.DataTable.Columns.Add(new DataGridTextColumn()
     {
-      Header = (object) new TextBlock()
+      Header = new TextBlock()
       {
         Text = name,
         TextWrapping = TextWrapping.NoWrap,
         TextTrimming = TextTrimming.None
       },
-      Binding = (BindingBase) new System.Windows.Data.Binding("[" + name + "]"),
-      MinWidth = playColumnWidth,
-      Width = new DataGridLength(playColumnWidth),
+      Binding = new System.Windows.Data.Binding("[" + name + "]"),
+      MinWidth = width,
+      Width = new DataGridLength(width),
       IsReadOnly = true
     });
   }
@@ -647,7 +643,7 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
     double pixelsPerDip = 1.0;
     try
     {
-      pixelsPerDip = VisualTreeHelper.GetDpi((Visual) this).PixelsPerDip;
+      pixelsPerDip = VisualTreeHelper.GetDpi(this).PixelsPerDip;
     }
     catch
     {
@@ -655,14 +651,14 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
     }
     // The column width is the header text measured in SemiBold 13 Segoe UI at the current DPI,
     // plus 36 for padding. It is rounded up so the header never wraps or trims.
-    return Math.Ceiling(new System.Windows.Media.FormattedText(name, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new System.Windows.Media.Typeface(new System.Windows.Media.FontFamily("Segoe UI"), FontStyles.Normal, FontWeights.SemiBold, FontStretches.Normal), 13.0, (System.Windows.Media.Brush) System.Windows.Media.Brushes.White, pixelsPerDip).Width + 36.0);
+    return Math.Ceiling(new System.Windows.Media.FormattedText(name, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new System.Windows.Media.Typeface(new System.Windows.Media.FontFamily("Segoe UI"), FontStyles.Normal, FontWeights.SemiBold, FontStretches.Normal), 13.0, System.Windows.Media.Brushes.White, pixelsPerDip).Width + 36.0);
   }
 
   private static string SampleText(RoadRunLog log, string key, int i)
   {
     double?[] values = log[key];
     // A channel missing from the log, or shorter than the row, shows a dash.
-    double? value = values == null || i >= values.Length ? new double?() : values[i];
+    double? value = values == null || i >= values.Length ? null : values[i];
     if (!value.HasValue)
       return "—";
     string unit;
@@ -699,7 +695,7 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
     double?[] values = log[key];
     if (values == null || i >= values.Length || !values[i].HasValue)
       return "—";
-    double num = values[i].Value;
+    double value = values[i].Value;
     switch (key)
     {
       case "rpm":
@@ -711,30 +707,30 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
       case "egt_b1s2":
         // These channels are shown as whole numbers with en-AU grouping, for example 4500 shows as
         // "4,500". The other channels use the current culture with one decimal place.
-        return num.ToString("N0", (IFormatProvider) CultureInfo.GetCultureInfo("en-AU"));
+        return value.ToString("N0", CultureInfo.GetCultureInfo("en-AU"));
       default:
-        return num.ToString("0.0");
+        return value.ToString("0.0");
     }
   }
 
-  private void DrawDataPlot() => this.OnDataPlot((object) this, new RoutedEventArgs());
+  private void DrawDataPlot() => this.OnDataPlot(this, new RoutedEventArgs());
 
   private void OnDataPlot(object sender, RoutedEventArgs e)
   {
     if (this._dataLog == null || this.PlotData == null)
       return;
-    string key = JobWorkspaceWindow.ChannelKey((object) this.DataPlotChannel.SelectedItem);
+    string key = ChannelKey(this.DataPlotChannel.SelectedItem);
     if (string.IsNullOrWhiteSpace(key))
       key = "boost";
-    ChannelPick channelPick = ChannelCatalog.FirstOrDefault<ChannelPick>((Func<ChannelPick, bool>) (c => c.Key == key));
-    string title = (channelPick != null ? channelPick.Label : (string) null) ?? key;
+    ChannelPick? pick = ChannelCatalog.FirstOrDefault(c => c.Key == key);
+    string title = pick?.Label ?? key;
     OverlayCharts.Style(this.PlotData, title + " vs RPM");
     // In clip mode the whole log is used and then filtered by rpm band. Otherwise only the
     // detected pull is plotted.
-    bool flag = this.CurrentBand().Clip;
+    bool clip = this.CurrentBand().Clip;
     int fromIndex;
     int toIndex;
-    if (!flag)
+    if (!clip)
     {
       (fromIndex, toIndex) = RoadLoad.DetectPull(this._dataLog);
     }
@@ -747,20 +743,20 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
     // When the smoothed rpm series has fewer than two points, the raw samples are used instead.
     if (points.Count < 2)
       points = RoadLoad.RawVsRpm(this._dataLog, key, fromIndex, toIndex);
-    if (flag)
+    if (clip)
     {
       CheckProfiles.RpmWindow w = this.ClipBand();
-      points = points.Where<(double, double)>((Func<(double, double), bool>) (pt => w.Contains(pt.Item1))).ToList<(double, double)>();
+      points = points.Where(pt => w.Contains(pt.Item1)).ToList();
     }
     // With fewer than two points nothing is drawn and the cursor is dropped, so MoveDataCursor
     // does nothing.
     if (points.Count < 2)
     {
-      this._dataCursor = (VerticalLine) null;
+      this._dataCursor = null;
     }
     else
     {
-      Scatter plottable = this.PlotData.Plot.Add.Scatter(points.Select<(double, double), double>((Func<(double, double), double>) (pt => pt.Item1)).ToArray<double>(), points.Select<(double, double), double>((Func<(double, double), double>) (pt => pt.Item2)).ToArray<double>());
+      Scatter plottable = this.PlotData.Plot.Add.Scatter(points.Select(pt => pt.Item1).ToArray(), points.Select(pt => pt.Item2).ToArray());
       plottable.Color = ScottPlot.Color.FromHex("#2A6FBF");
       plottable.MarkerSize = 0.0f;
       plottable.LineWidth = 1.6f;
@@ -791,38 +787,38 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
         this._verify
       });
       OverlayCharts.ApplyRpmScale(plot, true, scale, hi);
-      plot.Axes.SetLimitsX((double) scale.Low, (double) hi);
+      plot.Axes.SetLimitsX(scale.Low, hi);
     }
     else
     {
       double?[] values = this._dataLog?["rpm"];
-      double? nullable1 = new double?();
-      double? nullable2 = new double?();
+      double? min = null;
+      double? max = null;
       if (values != null)
       {
-        foreach (double? nullable3 in values)
+        foreach (double? rpm in values)
         {
-          if (nullable3.HasValue)
+          if (rpm.HasValue)
           {
-            nullable1 = !nullable1.HasValue ? nullable3 : new double?(Math.Min(nullable1.Value, nullable3.Value));
-            nullable2 = !nullable2.HasValue ? nullable3 : new double?(Math.Max(nullable2.Value, nullable3.Value));
+            min = !min.HasValue ? rpm : Math.Min(min.Value, rpm.Value);
+            max = !max.HasValue ? rpm : Math.Max(max.Value, rpm.Value);
           }
         }
       }
-      if (!nullable1.HasValue || !nullable2.HasValue)
+      if (!min.HasValue || !max.HasValue)
       {
         OverlayCharts.ApplyRpmScale(plot, false, new CheckProfiles.RpmWindow(), 0);
       }
       else
       {
         // The span is at least 1 so a flat rpm trace still gives a usable axis.
-        double num1 = Math.Max(1.0, nullable2.Value - nullable1.Value);
+        double span = Math.Max(1.0, max.Value - min.Value);
         // The padding is 2% of the span, with a floor of 25 rpm. For rpm running 800..4800 the
         // span is 4000 and the padding is 80, so the limits are 720..4880. Spans under 1250 rpm
         // get the flat 25.
-        double num2 = Math.Max(25.0, num1 * 0.02);
+        double pad = Math.Max(25.0, span * 0.02);
         OverlayCharts.ApplyRpmScale(plot, false, new CheckProfiles.RpmWindow(), 0);
-        plot.Axes.SetLimitsX(nullable1.Value - num2, nullable2.Value + num2);
+        plot.Axes.SetLimitsX(min.Value - pad, max.Value + pad);
       }
     }
   }
@@ -831,12 +827,12 @@ public partial class JobWorkspaceWindow : System.Windows.Controls.UserControl, S
   {
     if (this._dataCursor == null || this._dataLog == null || this.PlotData == null || this._dataRows.Length == 0)
       return;
-    int index = this._dataRows[Math.Clamp(this._dataIndex, 0, this._dataRows.Length - 1)];
-    double?[] nullableArray = this._dataLog["rpm"];
-    if (nullableArray != null && index < nullableArray.Length && nullableArray[index].HasValue)
+    int row = this._dataRows[Math.Clamp(this._dataIndex, 0, this._dataRows.Length - 1)];
+    double?[]? rpm = this._dataLog["rpm"];
+    if (rpm != null && row < rpm.Length && rpm[row].HasValue)
     {
       this._dataCursor.IsVisible = true;
-      this._dataCursor.X = nullableArray[index].Value;
+      this._dataCursor.X = rpm[row].Value;
     }
     else
       this._dataCursor.IsVisible = false;
