@@ -145,14 +145,14 @@ public partial class JobWorkspaceWindow : UserControl
     /// </summary>
     private static readonly OverlayBand[] OverlayBands =
     [
-        new("Light diesel 1500–4000", "Light diesel", true),
-        new("Heavy diesel 1000–2500", "Heavy diesel", true),
-        new("Petrol 2000–6500", "Petrol", true),
-        new("Full pull", "Light diesel", false),
+        new(BandLight, CheckProfiles.LightDiesel, true),
+        new(BandHeavy, CheckProfiles.HeavyDiesel, true),
+        new(BandPetrol, CheckProfiles.Petrol, true),
+        new(BandFull, CheckProfiles.LightDiesel, false),
     ];
 
     /// <summary>Copy the road log named in the box into the destination folder.</summary>
-    private static void StampRoadLogIntoWorkspace(TextBox box, ref TlSave a)
+    private static void StampRoadLogIntoWorkspace(TextBox box, ref CopyTarget target)
     {
         // A blank or nonexistent path returns quietly without copying anything, so a job can be
         // saved with no road log.
@@ -164,25 +164,21 @@ public partial class JobWorkspaceWindow : UserControl
 
         // This does nothing if the folder already exists. The copy keeps the source file name and
         // overwrites any earlier file with that name.
-        Directory.CreateDirectory(a.destDir);
-        File.Copy(src, Path.Combine(a.destDir, Path.GetFileName(src)), true);
+        Directory.CreateDirectory(target.destDir);
+        File.Copy(src, Path.Combine(target.destDir, Path.GetFileName(src)), true);
     }
 
-    private void AddNumberRow(string label, double? fac, double? mod, int digits, string? suffix, ref TlNumber a)
+    private void AddNumberRow(string label, double? fac, double? mod, int digits, string? suffix, ref PanelRows tables)
     {
-        var d = digits;
-        var x = suffix;
-        var f = fac;
-        var m = mod;
         // Metric and Channel both take the label. Factory, Modified and Change share the same
         // digits and suffix so the columns line up.
-        a.rows.Add(new NumberRow
+        tables.rows.Add(new NumberRow
         {
             Metric = label,
             Channel = label,
-            Factory = Num(f, digits, suffix),
-            Modified = Num(m, d, x),
-            Change = Chg(f, m, d, x),
+            Factory = Num(fac, digits, suffix),
+            Modified = Num(mod, digits, suffix),
+            Change = Chg(fac, mod, digits, suffix),
         });
     }
 
@@ -217,15 +213,15 @@ public partial class JobWorkspaceWindow : UserControl
         return suffix is null ? s : s + suffix;
     }
 
-    private void AddSnapshotRows(string label, string channel, int digits, ref TlNumber a)
+    private void AddSnapshotRows(string label, string channel, int digits, ref PanelRows tables)
     {
         var fS = Slice(_factory, channel);
         var mS = Slice(_modified, channel);
         // The factory and modified slices are indexed per snapshot speed, so each needs at least
-        // SnapshotRpm.Length entries. a.snap must already be set.
+        // SnapshotRpm.Length entries. tables.snap must already be set.
         for (var i = 0; i < SnapshotRpm.Length; i++)
         {
-            a.snap!.Add(new NumberRow
+            tables.snap!.Add(new NumberRow
             {
                 Channel = label,
                 Rpm = SnapshotRpm[i].ToString(),
@@ -270,22 +266,22 @@ public partial class JobWorkspaceWindow : UserControl
     {
         var fs = _factoryStats;
         var ms = _modifiedStats;
-        var a = new TlNumber { rows = new List<NumberRow>(), snap = new List<NumberRow>() };
-        AddNumberRow("Wheel power", fs?.PeakPowerKw, ms?.PeakPowerKw, 1, " kW", ref a);
-        AddNumberRow("Wheel torque", fs?.PeakTqNm, ms?.PeakTqNm, 0, " Nm", ref a);
-        AddNumberRow("Boost", fs?.PeakBoostPsi, ms?.PeakBoostPsi, 1, " psi", ref a);
-        AddNumberRow("MAP", fs?.PeakMap, ms?.PeakMap, 0, " kPa", ref a);
-        AddNumberRow("Injection volume", fs?.PeakInj, ms?.PeakInj, 1, " mm³/st", ref a);
-        AddNumberRow("Rail pressure", fs?.PeakRail, ms?.PeakRail, 0, " kPa", ref a);
-        AddNumberRow("EGT B1S1", fs?.PeakEgt, ms?.PeakEgt, 0, " °C", ref a);
-        AddNumberRow("Pull duration", fs?.DurationSec, ms?.DurationSec, 1, " s", ref a);
-        AddSnapshotRows("Boost psi", "boost", 1, ref a);
-        AddSnapshotRows("Fuel mm³", "inj_vol", 1, ref a);
-        AddSnapshotRows("Rail kPa", "rail", 0, ref a);
-        AddSnapshotRows("EGT °C", "egt", 0, ref a);
-        AddSnapshotRows("Power kW", "power_kw_wh", 1, ref a);
-        NumbersGrid.ItemsSource = a.rows;
-        SnapshotGrid.ItemsSource = a.snap;
+        var tables = new PanelRows { rows = new List<NumberRow>(), snap = new List<NumberRow>() };
+        AddNumberRow("Wheel power", fs?.PeakPowerKw, ms?.PeakPowerKw, 1, " kW", ref tables);
+        AddNumberRow("Wheel torque", fs?.PeakTqNm, ms?.PeakTqNm, 0, " Nm", ref tables);
+        AddNumberRow("Boost", fs?.PeakBoostPsi, ms?.PeakBoostPsi, 1, " psi", ref tables);
+        AddNumberRow("MAP", fs?.PeakMap, ms?.PeakMap, 0, " kPa", ref tables);
+        AddNumberRow("Injection volume", fs?.PeakInj, ms?.PeakInj, 1, " mm³/st", ref tables);
+        AddNumberRow("Rail pressure", fs?.PeakRail, ms?.PeakRail, 0, " kPa", ref tables);
+        AddNumberRow("EGT B1S1", fs?.PeakEgt, ms?.PeakEgt, 0, " °C", ref tables);
+        AddNumberRow("Pull duration", fs?.DurationSec, ms?.DurationSec, 1, " s", ref tables);
+        AddSnapshotRows("Boost psi", "boost", 1, ref tables);
+        AddSnapshotRows("Fuel mm³", "inj_vol", 1, ref tables);
+        AddSnapshotRows("Rail kPa", "rail", 0, ref tables);
+        AddSnapshotRows("EGT °C", "egt", 0, ref tables);
+        AddSnapshotRows("Power kW", "power_kw_wh", 1, ref tables);
+        NumbersGrid.ItemsSource = tables.rows;
+        SnapshotGrid.ItemsSource = tables.snap;
         // DPF rows carry no key, so they sit under the reviewed checks and cannot be ignored.
         ChecksGrid.ItemsSource = ReviewedChecks().Concat(LogChecks.Dpf(_factory, _modified)).ToList();
     }
@@ -344,13 +340,13 @@ public partial class JobWorkspaceWindow : UserControl
 
     private readonly record struct OverlayBand(string Label, string Profile, bool Clip);
 
-    private struct TlNumber
+    private struct PanelRows
     {
         public List<NumberRow> rows;
         public List<NumberRow>? snap;
     }
 
-    private struct TlSave
+    private struct CopyTarget
     {
         public string destDir;
     }
