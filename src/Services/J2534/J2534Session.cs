@@ -39,8 +39,8 @@ public sealed class J2534Session : IDisposable
     public string DllPath { get; }
     public bool IsOpen { get; private set; }
     public bool Connected { get; private set; }
-    public uint TxId { get; private set; } = 2016u;
-    public uint RxId { get; private set; } = 2024u;
+    public uint TxId { get; private set; } = 0x7E0u;
+    public uint RxId { get; private set; } = 0x7E8u;
     public int LastStatus { get; private set; }
     public string LastStatusText { get; private set; } = "";
     public string OpenLog { get; private set; } = "";
@@ -93,7 +93,7 @@ public sealed class J2534Session : IDisposable
             {
                 Marshal.WriteInt32(idPtr, 0);
                 rc = _open(namePtr, idPtr);
-                if (rc == 0)
+                if (rc == J2534Native.StatusNoError)
                 {
                     _deviceId = (uint)Marshal.ReadInt32(idPtr);
                     opened = true;
@@ -116,10 +116,10 @@ public sealed class J2534Session : IDisposable
             try
             {
                 Marshal.WriteInt32(chPtr, 0);
-                // Protocol 6 at 500000 baud with no connect flags. 6 is also the ProtocolID
+                // ISO 15765 at 500000 baud with no connect flags. ISO 15765 is also the ProtocolID
                 // written into every message header by FillMsg.
-                var rc2 = _connect(_deviceId, 6u, 0u, 500000u, chPtr);
-                if (rc2 != 0) throw new InvalidOperationException(Err(rc2));
+                var rc2 = _connect(_deviceId, J2534Native.Iso15765, 0u, 500000u, chPtr);
+                if (rc2 != J2534Native.StatusNoError) throw new InvalidOperationException(Err(rc2));
                 _channelId = (uint)Marshal.ReadInt32(chPtr);
             }
             finally { Marshal.FreeHGlobal(chPtr); }
@@ -128,8 +128,8 @@ public sealed class J2534Session : IDisposable
             // success.
             if (_channelId == 0) throw new InvalidOperationException("J2534 connect returned no channel.");
             Connected = true;
-            TxId = 2016u;
-            RxId = 2024u;
+            TxId = 0x7E0u;
+            RxId = 0x7E8u;
             // Filters must exist before any request goes out, otherwise replies on the receive ids
             // are not delivered. Settling clears buffers after the filters are in place.
             StartFlowFilters();
@@ -141,7 +141,7 @@ public sealed class J2534Session : IDisposable
 
     /// <summary>
     /// Changes only the ids used by later requests. Filters are fixed by Start to the four pairs
-    /// 2016/2024 through 2019/2027, so ids outside those pairs get no replies.
+    /// 7E0/7E8 through 7E3/7EB, so ids outside those pairs get no replies.
     /// </summary>
     public void SetSystem(uint tx, uint rx)
     {
@@ -154,10 +154,10 @@ public sealed class J2534Session : IDisposable
         // Flow-control filter pairs 7E0/7E8 through 7E3/7EB.
         ReadOnlySpan<(uint Tx, uint Rx)> pairs =
         [
-            (2016u, 2024u),
-            (2017, 2025),
-            (2018, 2026),
-            (2019, 2027),
+            (0x7E0u, 0x7E8u),
+            (0x7E1, 0x7E9),
+            (0x7E2, 0x7EA),
+            (0x7E3, 0x7EB),
         ];
 
         var mask = Marshal.AllocHGlobal(MsgBytes);
@@ -170,16 +170,16 @@ public sealed class J2534Session : IDisposable
             {
                 // An all-0xFF mask over the 4 id bytes makes the pattern match one exact receive
                 // id. The flow-control message carries the matching transmit id.
-                FillMsg(mask, 64u, [0xFF, 0xFF, 0xFF, 0xFF]);
-                FillMsg(pattern, 64u, IdBytes(rx));
-                FillMsg(flowControl, 64u, IdBytes(tx));
-                // Filter type 3 with the same fid buffer for each pair. The returned filter ids
-                // are discarded.
-                var rc = _filter(_channelId, 3u, mask, pattern, flowControl, fid);
-                if (tx == 2016u) _filterRc = rc;
-                // Only the first pair (2016/2024) is fatal. Failures on the other three pairs are
+                FillMsg(mask, J2534Native.Iso15765FramePad, [0xFF, 0xFF, 0xFF, 0xFF]);
+                FillMsg(pattern, J2534Native.Iso15765FramePad, IdBytes(rx));
+                FillMsg(flowControl, J2534Native.Iso15765FramePad, IdBytes(tx));
+                // A flow-control filter with the same fid buffer for each pair. The returned filter
+                // ids are discarded.
+                var rc = _filter(_channelId, J2534Native.FlowControlFilter, mask, pattern, flowControl, fid);
+                if (tx == 0x7E0u) _filterRc = rc;
+                // Only the first pair (7E0/7E8) is fatal. Failures on the other three pairs are
                 // ignored so that a single-ECU bus still connects.
-                if (rc != 0 && tx == 2016u)
+                if (rc != J2534Native.StatusNoError && tx == 0x7E0u)
                     throw new InvalidOperationException($"filter {rc}  open Scanmatik - SM3 USB  ({Err(rc)})");
             }
         }
@@ -325,10 +325,10 @@ public sealed class J2534Session : IDisposable
         // timestamp) go out as zero.
         var span = new Span<byte>((void*)p, MsgBytes);
         span.Clear();
-        Marshal.WriteInt32(p, 0, 6);
+        Marshal.WriteInt32(p, 0, (int)J2534Native.Iso15765);
         Marshal.WriteInt32(p, 8, (int)txFlags);
         // Capped at 4128 so the copy from offset 24 cannot pass the end of the MsgBytes buffer.
-        var dsize = Math.Min(data.Length, 4128);
+        var dsize = Math.Min(data.Length, J2534Native.DataLength);
         Marshal.WriteInt32(p, 16, dsize);
         if (dsize > 0) data[..dsize].CopyTo(new Span<byte>((void*)(p + 24), dsize));
     }
@@ -350,7 +350,7 @@ public sealed class J2534Session : IDisposable
     {
         var size = Marshal.ReadInt32(p, 16);
         if (size < 0) size = 0;
-        if (size > 4128) size = 4128;
+        if (size > J2534Native.DataLength) size = J2534Native.DataLength;
         var data = new byte[size];
         if (size > 0) Marshal.Copy(p + 24, data, 0, size);
         return data;
@@ -367,7 +367,7 @@ public sealed class J2534Session : IDisposable
         var count = Marshal.AllocHGlobal(4);
         try
         {
-            FillMsg(tx, 64u, withId);
+            FillMsg(tx, J2534Native.Iso15765FramePad, withId);
             lock (_io)
             {
                 // Rechecked under the lock because Close may have run between the first check and
@@ -389,7 +389,7 @@ public sealed class J2534Session : IDisposable
                 var writeTimeout = mode01 ? Math.Max(timeoutMs, 250U) : timeoutMs;
                 var wrc = _write(_channelId, tx, count, writeTimeout);
                 LastStatus = wrc;
-                if (wrc != 0)
+                if (wrc != J2534Native.StatusNoError)
                 {
                     LastStatusText = $"PassThruWriteMsgs rc={wrc} {sentFrame}{openTag}";
                     return null;
@@ -410,7 +410,7 @@ public sealed class J2534Session : IDisposable
                     var flags = Marshal.ReadInt32(rx, 4);
                     // Frames with rx status bits 0x01 or 0x08 set, or with an empty payload, are
                     // skipped. This means echoes and indications do not count as replies.
-                    if (rrc == 0 && n >= 1 && size > 0 && (flags & 0x09) == 0)
+                    if (rrc == J2534Native.StatusNoError && n >= 1 && size > 0 && (flags & 0x09) == 0)
                     {
                         var raw = CopyMsg(rx);
                         if (raw.Length > 0)
@@ -499,19 +499,19 @@ public sealed class J2534Session : IDisposable
     private void SettleChannel()
     {
         // Clear stale TX/RX buffers, then apply one SET_CONFIG parameter.
-        _ioctl(_channelId, 7u, nint.Zero, nint.Zero);
-        _ioctl(_channelId, 8u, nint.Zero, nint.Zero);
+        _ioctl(_channelId, J2534Native.IoctlClearTx, nint.Zero, nint.Zero);
+        _ioctl(_channelId, J2534Native.IoctlClearRx, nint.Zero, nint.Zero);
         var para = Marshal.AllocHGlobal(8);
         var list = Marshal.AllocHGlobal(8);
         try
         {
-            Marshal.WriteInt32(para, 0, 3);
+            Marshal.WriteInt32(para, 0, (int)J2534Native.ParamLoopback);
             Marshal.WriteInt32(para, 4, 0);
             Marshal.WriteInt32(list, 0, 1);
             // Stores the pointer as 32 bits, which only holds in a 32-bit process. StatusText
             // rejects 64-bit processes for this driver.
             Marshal.WriteInt32(list, 4, para.ToInt32());
-            _ioctl(_channelId, 2u, list, nint.Zero);
+            _ioctl(_channelId, J2534Native.IoctlSetConfig, list, nint.Zero);
         }
         finally
         {
