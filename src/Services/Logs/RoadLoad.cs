@@ -42,11 +42,11 @@ public static class RoadLoad
         if (smax is not null) s = InterpolateBoth(s);
 
         var tarr = new double[n];
-        bool tie = false;
-        for (int i = 0; i < n; i++) { tarr[i] = t[i] ?? double.NaN; if (!double.IsNaN(tarr[i])) tie = true; }
+        bool anyTime = false;
+        for (int i = 0; i < n; i++) { tarr[i] = t[i] ?? double.NaN; if (!double.IsNaN(tarr[i])) anyTime = true; }
         // With no usable time value at all, a fixed 0.15 s step is assumed so the gradient and the
         // window sizes still have a time base.
-        if (!tie) for (int i = 0; i < n; i++) tarr[i] = i * 0.15;
+        if (!anyTime) for (int i = 0; i < n; i++) tarr[i] = i * 0.15;
         var dts = DiffPrepend(tarr);
         // Only steps between 0.04 s and 2.5 s count toward the nominal step; the zero that
         // DiffPrepend puts at index 0, and any dropouts or repeated stamps, would otherwise skew
@@ -67,21 +67,18 @@ public static class RoadLoad
             dt = 0.15;
         }
 
-        var nominSafe = new double[n];
-        for (int i = 0; i < n; i++) nominSafe[i] = dts[i] > 0.04 && dts[i] < 2.5 ? dts[i] : dt;
-
-        var ms0 = s.Select(k => k / 3.6).ToArray();
+        var speedMs = s.Select(k => k / 3.6).ToArray();
         // The smoothing window covers about 1.2 s of samples, with the step floored at 0.08 s;
         // e.g. dt 0.15 gives 8, bumped to the odd width 9. OddWin never returns less than 5.
         int win = OddWin(1.2 / Math.Max(dt, 0.08));
         // Speed is smoothed twice before it is differentiated, because a gradient of raw speed
         // amplifies sample-to-sample noise into large false accelerations.
-        var sm = Smooth(Smooth(ms0, win), win);
+        var sm = Smooth(Smooth(speedMs, win), win);
         var tti = InterpolateBoth(tarr);
-        var v = Gradient(sm, tti);
-        v = Smooth(v, win);
+        var accel = Gradient(sm, tti);
+        accel = Smooth(accel, win);
         // Acceleration is held to ±3.5 m/s² so one spike cannot dominate the power trace.
-        for (int i = 0; i < n; i++) v[i] = Math.Clamp(v[i], -3.5, 3.5);
+        for (int i = 0; i < n; i++) accel[i] = Math.Clamp(accel[i], -3.5, 3.5);
 
         var pw = new double[n];
         for (int i = 0; i < n; i++)
@@ -89,7 +86,7 @@ public static class RoadLoad
             // Tractive force is inertia (m·a), plus rolling resistance (Crr·m·g), plus aero drag
             // (½·ρ·CdA·v²); multiplying by v gives watts. E.g. 2000 kg at 1 m/s² and 20 m/s with
             // Crr 0.01 and ρ·CdA 1.0 gives (2000 + 196 + 200)·20 ≈ 47.9 kW.
-            pw[i] = profile.MassKg * v[i]
+            pw[i] = profile.MassKg * accel[i]
                     + profile.Crr * profile.MassKg * 9.81
                     + 0.5 * profile.AirDensity * profile.Cda * sm[i] * sm[i];
             // Negative power from braking or coasting is cut to zero, as wheel power is only
@@ -112,7 +109,7 @@ public static class RoadLoad
         }
         log.Channels["power_kw_wh"] = pkw;
         log.Channels["torque_nm_wh"] = trq;
-        log.Channels["accel_ms2"] = v.Select(x => (double?)x).ToArray();
+        log.Channels["accel_ms2"] = accel.Select(x => (double?)x).ToArray();
     }
 
     /// <summary>
@@ -433,19 +430,19 @@ public static class RoadLoad
         var spd = log["speed"]; var rpm = log["rpm"];
         if (spd is not null && rpm is not null)
         {
-            var retios = new List<double>();
+            var ratios = new List<double>();
             for (int i = a; i <= b; i++)
             {
                 if (spd[i] is null || rpm[i] is null || rpm[i]!.Value <= 800) continue;
-                retios.Add(spd[i]!.Value / Math.Max(rpm[i]!.Value, 1));
+                ratios.Add(spd[i]!.Value / Math.Max(rpm[i]!.Value, 1));
             }
-            if (retios.Count >= 12)
+            if (ratios.Count >= 12)
             {
-                double med = MedianValue(retios);
+                double med = MedianValue(ratios);
                 if (med > 1e-6)
                 {
-                    double mean = retios.Average();
-                    double std = Math.Sqrt(retios.Sum(x => (x - mean) * (x - mean)) / retios.Count);
+                    double mean = ratios.Average();
+                    double std = Math.Sqrt(ratios.Sum(x => (x - mean) * (x - mean)) / ratios.Count);
                     // A spread of the speed/rpm ratio under 12% of its median means one gear ratio
                     // held throughout the pull.
                     parts.Add(std / med < 0.12 ? "same gear" : "gear change?");
