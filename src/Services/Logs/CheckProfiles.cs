@@ -182,17 +182,16 @@ public static class CheckProfiles
             : 4200d;
         var low = ClipLow(resolved, high);
         var step = high >= 5000 ? 500 : 250;
-        var low0 = low;
         // Top is the highest multiple of step above low that stays at least 200 rpm under the warn
         // limit. Light diesel: warn 4200, low 1500, step 250 gives floor(2500/250)=10, top 4000.
         // Petrol: warn 6800, low 2000, step 500 gives floor(4600/500)=9, top 6500.
-        var top = low0 + (int)Math.Floor((high - 200d - low0) / step) * step;
+        var top = low + (int)Math.Floor((high - 200d - low) / step) * step;
         // A warn limit close to or below low would leave an empty or inverted span, so the window
         // is forced to at least one step wide.
-        if (top <= low0)
-            top = low0 + step;
+        if (top <= low)
+            top = low + step;
 
-        return new RpmWindow(low0, top, step);
+        return new RpmWindow(low, top, step);
     }
 
     private static int ClipLow(string resolved, double warn)

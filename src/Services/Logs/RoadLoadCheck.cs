@@ -20,26 +20,26 @@ public static class RoadLoadCheck
         // Both pulls are analysed at a mass of 3000, the same figure WriteReports stores in the
         // job, so the check and the PDFs work from the same numbers.
         var session = OverlaySession.Analyse(f, m, 3000);
-        PullStats? fx = session.FactoryStats, td = session.ModifiedStats;
-        output.WriteLine($"factory_kw={fx?.PeakPowerKw:0.000}  expect 124.2");
-        output.WriteLine($"factory_nm={fx?.PeakTqNm:0.000}  expect 376");
-        output.WriteLine($"modified_kw={td?.PeakPowerKw:0.000}  expect 163.6");
-        output.WriteLine($"modified_nm={td?.PeakTqNm:0.000}  expect 618");
-        output.WriteLine($"factory_boost={fx?.PeakBoostPsi:0.00}  modified_boost={td?.PeakBoostPsi:0.00}");
-        output.WriteLine($"factory_dur={fx?.DurationSec:0.0}  modified_dur={td?.DurationSec:0.0}");
-        output.WriteLine($"factory_inj={fx?.PeakInj:0.0}  modified_inj={td?.PeakInj:0.0}");
-        output.WriteLine($"factory_pm={fx?.PeakPmRatio:0}  modified_pm={td?.PeakPmRatio:0}");
+        PullStats? fs = session.FactoryStats, ms = session.ModifiedStats;
+        output.WriteLine($"factory_kw={fs?.PeakPowerKw:0.000}  expect 124.2");
+        output.WriteLine($"factory_nm={fs?.PeakTqNm:0.000}  expect 376");
+        output.WriteLine($"modified_kw={ms?.PeakPowerKw:0.000}  expect 163.6");
+        output.WriteLine($"modified_nm={ms?.PeakTqNm:0.000}  expect 618");
+        output.WriteLine($"factory_boost={fs?.PeakBoostPsi:0.00}  modified_boost={ms?.PeakBoostPsi:0.00}");
+        output.WriteLine($"factory_dur={fs?.DurationSec:0.0}  modified_dur={ms?.DurationSec:0.0}");
+        output.WriteLine($"factory_inj={fs?.PeakInj:0.0}  modified_inj={ms?.PeakInj:0.0}");
+        output.WriteLine($"factory_pm={fs?.PeakPmRatio:0}  modified_pm={ms?.PeakPmRatio:0}");
         // Calibration warnings are only printed. They are written before PASS/FAIL and never
         // change the exit code.
-        foreach (string w in RoadLoad.CalibrationFlags(fx, td,
+        foreach (string w in RoadLoad.CalibrationFlags(fs, ms,
                      session.Factory, session.Modified,
                      session.FactoryI0, session.FactoryI1,
                      session.ModifiedI0, session.ModifiedI1))
             output.WriteLine("warn: " + w);
         // A missing stats object counts as a failure, because Close is false when there is no
         // value. Boost, duration, injection and ratio are printed but never affect the result.
-        bool ok = Close(fx?.PeakPowerKw, 124.2, 2.5) && Close(td?.PeakPowerKw, 163.6, 2.5)
-                  && Close(fx?.PeakTqNm, 376, 12) && Close(td?.PeakTqNm, 618, 12);
+        bool ok = Close(fs?.PeakPowerKw, 124.2, 2.5) && Close(ms?.PeakPowerKw, 163.6, 2.5)
+                  && Close(fs?.PeakTqNm, 376, 12) && Close(ms?.PeakTqNm, 618, 12);
         output.WriteLine(ok ? "PASS" : "FAIL");
         output.WriteLine("factory_note=" + RoadLoad.PullQuality(session.Factory, session.FactoryI0, session.FactoryI1));
         output.WriteLine("modified_note=" + RoadLoad.PullQuality(session.Modified, session.ModifiedI0, session.ModifiedI1));
@@ -58,7 +58,7 @@ public static class RoadLoadCheck
         string? jobPath = Find("job-1ABC234.json") ?? Find("1ABC234-job.json");
         JsonObject doc;
         if (jobPath != null)
-            doc = System.Text.Json.Nodes.JsonNode.Parse(System.IO.File.ReadAllText(jobPath))!.AsObject();
+            doc = JsonNode.Parse(File.ReadAllText(jobPath))!.AsObject();
         else
             doc = new JsonObject();
         // Paths and mass are always overwritten, even when a job file was loaded. The other fields
@@ -70,10 +70,10 @@ public static class RoadLoadCheck
         doc["vehicle"] ??= "Toyota VDJ79 1VD-FTV 4.5 V8";
         doc["rego"] ??= "1ABC234";
         doc["notes"] ??= "- 4th gear wide-open-throttle road pull.\n- Factory baseline against Modified calibration and exhaust.";
-        var job = new JobRecord(doc, jobPath ?? System.IO.Path.Combine(destDir, "job.json"));
+        var job = new JobRecord(doc, jobPath ?? Path.Combine(destDir, "job.json"));
         var session = OverlaySession.Analyse(f, m, 3000);
-        DeskReports.WriteCustomer(job, session, System.IO.Path.Combine(destDir, "Customer_Report.pdf"));
-        DeskReports.WriteCalibration(job, session, System.IO.Path.Combine(destDir, "Calibration_Report.pdf"));
+        DeskReports.WriteCustomer(job, session, Path.Combine(destDir, "Customer_Report.pdf"));
+        DeskReports.WriteCalibration(job, session, Path.Combine(destDir, "Calibration_Report.pdf"));
     }
 
     /// <summary>
@@ -87,13 +87,13 @@ public static class RoadLoadCheck
         // climbs five levels up from the base directory.
         foreach (string d in new[]
         {
-            System.IO.Path.Combine(AppContext.BaseDirectory, "samples"),
-            System.IO.Path.GetFullPath(System.IO.Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "samples")),
+            Path.Combine(AppContext.BaseDirectory, "samples"),
+            Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "samples")),
             @"C:\Users\DevUser\Desktop\Project WPF\LorleVo\samples",
         })
         {
-            string p = System.IO.Path.Combine(d, name);
-            if (System.IO.File.Exists(p)) return p;
+            string p = Path.Combine(d, name);
+            if (File.Exists(p)) return p;
         }
         return null;
     }
