@@ -500,7 +500,7 @@ public static class DeskReports
         try
         {
             var ry = plt.Axes.Right;
-            ((IPanel)ry).IsVisible = true;
+            ry.IsVisible = true;
             ry.Label.Text = "Estimated wheel torque (Nm)";
             Remember(nmSpan, AddOnAxis(plt, o.Factory, o.FactoryI0, o.FactoryI1, "torque_nm_wh", "#A9B7C2", "Factory torque", ry, false, lw * 0.9f));
             Remember(nmSpan, AddOnAxis(plt, o.Modified, o.ModifiedI0, o.ModifiedI1, "torque_nm_wh", "#1F4E79", "Modified torque", ry, false, lw));
@@ -656,7 +656,7 @@ public static class DeskReports
         {
             try
             {
-                ((IPanel)plt.Axes.Top).IsVisible = false;
+                plt.Axes.Top.IsVisible = false;
                 plt.Grid.MinorLineColor = Color.FromHex("#E4E8ED");
                 plt.Grid.MinorLineWidth = 1f;
             }
@@ -676,11 +676,11 @@ public static class DeskReports
             try
             {
                 var ry = plt.Axes.Right;
-                ((IPanel)ry).IsVisible = true;
+                ry.IsVisible = true;
                 ry.Label.Text = "";
                 ry.TickLabelStyle.IsVisible = false;
-                ((IPanel)ry).MinimumSize = 42;
-                ((IAxis)ry).FrameLineStyle.Width = 0;
+                ry.MinimumSize = 42;
+                ry.FrameLineStyle.Width = 0;
             }
             catch { }
         }
