@@ -89,8 +89,7 @@ public partial class JobWorkspaceWindow : UserControl
         private void StoreStats(PullStats fs, PullStats ms)
         {
             // Stored under the keys "factory" and "tuned", which replace any earlier stats.
-            var s = new JsonObject { ["factory"] = PullPeaksJson(fs), ["tuned"] = PullPeaksJson(ms) };
-            _job.Data["stats"] = s;
+            _job.Data["stats"] = new JsonObject { ["factory"] = PullPeaksJson(fs), ["tuned"] = PullPeaksJson(ms) };
         }
         private LiveSurface LiveSurface()
         {

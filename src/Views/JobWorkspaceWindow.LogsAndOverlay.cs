@@ -225,7 +225,7 @@ namespace LorleVo.Views
                 // Missing or vanished trace files are skipped quietly. The pcan folder is created
                 // only if there is something to copy into it.
                 var src = PathOf(box);
-                if (string.IsNullOrWhiteSpace(src) || !System.IO.File.Exists(src)) return;
+                if (string.IsNullOrWhiteSpace(src) || !File.Exists(src)) return;
                 Directory.CreateDirectory(destDir);
                 File.Copy(src, Path.Combine(destDir, Path.GetFileName(src)), overwrite: true);
             }
@@ -345,11 +345,11 @@ namespace LorleVo.Views
             var exe = FindSampleFolder();
             // The sample logs are looked up by fixed file names. If either is missing, the user is
             // told and no fields are changed.
-            var factory = System.IO.Path.Combine(exe, "Factory Engine and ECT_DATALIST1.csv");
-            var modified = System.IO.Path.Combine(exe, "MOD2 Engine and ECT_DATALIST1.csv");
-            if (!System.IO.File.Exists(factory) || !System.IO.File.Exists(modified))
+            var factory = Path.Combine(exe, "Factory Engine and ECT_DATALIST1.csv");
+            var modified = Path.Combine(exe, "MOD2 Engine and ECT_DATALIST1.csv");
+            if (!File.Exists(factory) || !File.Exists(modified))
             {
-                System.Windows.MessageBox.Show(System.Windows.Window.GetWindow(this),
+                MessageBox.Show(Window.GetWindow(this),
                     "Place the two XYZ123 Engine and ECT CSVs in the samples folder.", "Logs");
                 return;
             }
@@ -654,8 +654,8 @@ namespace LorleVo.Views
                 return stored;
             // Older jobs carry check_profile instead.
             var profile = _job.GetString("check_profile");
-            if (string.Equals(profile, "Heavy diesel", StringComparison.OrdinalIgnoreCase)) return BandHeavy;
-            if (profile != null && profile.StartsWith("Petrol", StringComparison.OrdinalIgnoreCase)) return BandPetrol;
+            if (string.Equals(profile, CheckProfiles.HeavyDiesel, StringComparison.OrdinalIgnoreCase)) return BandHeavy;
+            if (profile != null && profile.StartsWith(CheckProfiles.Petrol, StringComparison.OrdinalIgnoreCase)) return BandPetrol;
             return BandLight;
         }
 
@@ -665,7 +665,7 @@ namespace LorleVo.Views
             _job.Set("overlay_band", band.Label);
             // check_profile is still written for readers of older jobs. An unclipped band records
             // "Light diesel" instead of its own profile.
-            _job.Set("check_profile", band.Clip ? band.Profile : "Light diesel");
+            _job.Set("check_profile", band.Clip ? band.Profile : CheckProfiles.LightDiesel);
         }
 
         void OnOverlayBand(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
